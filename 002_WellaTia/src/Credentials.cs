@@ -79,14 +79,14 @@ namespace WellaTia
                 return Path.Combine(UserDir, "Saved", "Accounts",
                     string.Concat(md5.ComputeHash(Encoding.GetEncoding("ISO-8859-1").GetBytes(server)).Select(b => b.ToString("x2"))) + ".bin");
         }
-        public static (string, string)? Load(string server)
+        public static (string accountId, string credential)? Load(string server)
         {
             // Only the exact AccountOrigin string with no file of its own reads the file saved
             // under the retired address.
             if (server == AccountOrigin && !File.Exists(FileFor(server))) return ReadExact(OldAccount);
             return ReadExact(server);
         }
-        static (string, string)? ReadExact(string server)
+        static (string accountId, string credential)? ReadExact(string server)
         {
             try
             {

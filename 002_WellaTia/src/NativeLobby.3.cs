@@ -133,6 +133,41 @@ namespace WellaTia {
         }
 
         /// <summary>
+        /// Hands one game event to the code that answers it. A malformed value throws
+        /// invalid_request, so Run drops the event instead of retrying it.
+        /// </summary>
+        private async Task Handle(string kind, string value) {
+            if (kind.StartsWith("cm_", StringComparison.Ordinal)) { await HandleCustom(kind, value); return; }
+            switch (kind) {
+                case "dialog_yes":
+                case "dialog_no":
+                case "dialog_dismiss":
+                    if (!int.TryParse(value, NumberStyles.None, CultureInfo.InvariantCulture, out int id)) throw new LauncherException("invalid_request");
+                    if (kind == "dialog_dismiss" && privateTextDialogs.ContainsKey(id)) { await CompletePrivateText(value, true); return; }
+                    // The callback is removed before it runs, so a repeated answer is ignored.
+                    if (!dialogs.TryGetValue(id, out Func<bool?, Task> answer)) return;
+                    dialogs.Remove(id);
+                    await answer(kind == "dialog_yes" ? true : kind == "dialog_no" ? false : (bool?)null);
+                    return;
+                case "dialog_text": await CompletePrivateText(value, false); return;
+                case "invite_open":
+                    if (value == "friend_add") { await FriendSearch(); return; }
+                    if (!int.TryParse(value, NumberStyles.None, CultureInfo.InvariantCulture, out int index)) throw new LauncherException("invalid_request");
+                    await OfferInvite(index);
+                    return;
+                case "invite_friend": await InviteNativeFriend(value); return;
+                case "firing_range_settings":
+                    if (CanChooseTdmWeapons) await ShowTdmWeapons(); else await ShowFiringRangeRules();
+                    return;
+                case "selected":
+                    // The lobby's playlist choice; travel follows from the state the server returns.
+                    if (place == "lobby" && !traveling && value.Length > 0) await Post(kind, value);
+                    return;
+                default: throw new LauncherException("invalid_request");
+            }
+        }
+
+        /// <summary>
         /// The same prefix is used to emit playlist names and to map cm_mode values back to a mode.
         /// </summary>
         private static string CustomPlaylist(string mode) => "af_cm_" + mode;
@@ -187,7 +222,7 @@ namespace WellaTia {
                 return Json.Str(privateRoom, "code") != code || Json.Str(privateRoom, "mode") != mode
                     ? ShowPrivateRoom()
                     : int.TryParse(value, out int picked) && picked >= 1 && picked <= teams
-                    ? CustomTeamName(picked, layout.ApiTeam(picked)) : CustomTeamOptions();
+                    ? CustomTeamName(picked, picked) : CustomTeamOptions();
             }, CustomTeamOptions, null);
         }
         /// <summary>

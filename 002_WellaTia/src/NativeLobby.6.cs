@@ -31,14 +31,11 @@ namespace WellaTia {
             "private_create","private_join","private_leave","private_mode","private_team","private_ready",
             "private_start","private_cancel","private_rule","private_kick","private_move",
             "private_squad_size","private_team_name"};
-        private readonly Func<string,Dictionary<string,object>,Task<Dictionary<string,object>>> api;
-        private bool traveling;
         /// <summary>
         /// Unlike Utf8, this encoding throws on invalid byte sequences instead of substituting
         /// replacement characters.
         /// </summary>
         private static readonly Encoding StrictUtf8=new UTF8Encoding(false,true);
-        private const string DuelTabDestination="private_tdm_thunderdome";
         /// <summary>
         /// Private-room modes in which CanChooseTdmWeapons permits picking a loadout.
         /// </summary>
@@ -83,7 +80,6 @@ namespace WellaTia {
             {"mp_weapon_semipistol","rui/weapon_icons/r5/weapon_p2020"},
             {"mp_weapon_autopistol","rui/weapon_icons/r5/weapon_r45"},
             {"mp_weapon_wingman","rui/weapon_icons/r5/weapon_wingman"}};
-        private readonly bool japanese;
         /// <summary>
         /// Null when not in a private room; RoomRules, CanEditPrivateRules, CanChooseTdmWeapons and
         /// PersonalLoadout all branch on it.
@@ -98,7 +94,6 @@ namespace WellaTia {
         /// Loadout used outside a private room, for queued duels.
         /// </summary>
         private Dictionary<string,object> queueLoadout;
-        private string place;
 
         /// <summary>
         /// Falls back to a two-team layout (SquadSize 0, 2 teams, observer team 3) unless the room
@@ -155,12 +150,6 @@ namespace WellaTia {
             internal int[] Destinations()=>Enumerable.Range(1,Teams)
                 .Concat(Spectators>0 ? new[]{Observer,0} : new[]{0}).ToArray();
         }
-        private Dictionary<string,object> RoomRules=>Json.Obj(privateRoom,"rules");
-        /// <summary>
-        /// Requires editsRules to be exactly true; missing or null counts as not editable.
-        /// </summary>
-        private bool CanEditPrivateRules => privateRoom != null &&
-            Json.Bool(Json.Obj(privateRoom,"me"),"editsRules")==true;
 
         /// <summary>
         /// Blank input resets only the controller strength; a blank mouse entry fails validation

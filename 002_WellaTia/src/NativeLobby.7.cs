@@ -1,6 +1,6 @@
 /*
  * Builds the two-slot weapon and sight picker for private team rooms and handles each pick, and
- * also runs the flow that renames a custom team. ShowTdmWeapons reads the server weapon and optic
+ * also runs the flow that renames a custom team. InstallCards reads the server weapon and optic
  * catalogues into parallel lists. It fills the placeholders of the CardPanel script with them,
  * registers a local OnPick handler under a fresh dialog id and runs the script. OnPick decodes one
  * number from the page into weapon, slot and sight and sends a private_loadout event. Both flows
@@ -18,7 +18,7 @@ using System.Windows.Forms;
 
 namespace WellaTia {
     internal sealed partial class NativeLobby {
-        private async Task ShowTdmWeapons(bool open) {
+        private async Task InstallCards(bool open) {
             if (!CanChooseTdmWeapons) {
                 return;
             }
@@ -256,6 +256,14 @@ namespace WellaTia {
                 .Replace("@GROUPS@", string.Join(",", groups.Select(Sq)))
                 .Replace("@NAMES@", string.Join(",", names));
             await RunUiScript(script);
+        }
+
+        /// <summary>
+        /// Asks for the new name of the team the player picked, numbered as the server numbers
+        /// its teams, and sends it through RenameCustomTeam.
+        /// </summary>
+        private Task CustomTeamName(int picked, int apiTeam) {
+            return RenameCustomTeam(Json.Str(privateRoom, "code"), Json.Str(privateRoom, "mode"), new RoomLayout(privateRoom).Teams, apiTeam.ToString(CultureInfo.InvariantCulture));
         }
 
         /// <summary>

@@ -941,7 +941,6 @@ if ( strength > 0.0 && strength <= 1.0 )
 ";
         readonly string[] privateModes;
         readonly bool japanese;
-        Dictionary<string, object> privateRoom;
         bool reopenPrivateRoom;
         internal const string DuelMouseScript = @"// Private duel assistance. The two device strengths remain independent.
 try
@@ -1127,9 +1126,7 @@ catch (setupErr) { ClientCommand( ""apexflow_log duel-aim-setup-error"" ) }
 ";
         const int TextLimit = 40;
         const int CatalogPageSize = 3;
-        Dictionary<string, object> privateCatalog;
         int? tdmListDialog;
-        Dictionary<string, object> queueLoadout;
         const string CardPanel = @"var root=getroottable()
 var menu=GetMenu(""LoadoutSelectionSystemLoadoutSelector"")
 root.afPickEnabled <- true
