@@ -15,13 +15,13 @@ internal static class LegacyStart
     {
         // The \A and \z anchors cover the whole argument, so a trailing newline or uppercase hex
         // fails.
-        if (args.Length > 1 || (args.Length == 1 && !Regex.IsMatch(args[0], "\\Atortafen://login/[0-9a-f]{64}\\z", RegexOptions.CultureInvariant)))
+        if (args.Length > 1 || (args.Length == 1 && !Regex.IsMatch(args[0], "\\Aapexflow://login/[0-9a-f]{64}\\z", RegexOptions.CultureInvariant)))
             return 1;
 
         try
         {
             string root = AppDomain.CurrentDomain.BaseDirectory;
-            Process.Start(new ProcessStartInfo(Path.Combine(root, "TortaFenLauncher.exe"), args.Length == 0 ? string.Empty : args[0])
+            Process.Start(new ProcessStartInfo(Path.Combine(root, "ApexFlowLauncher.exe"), args.Length == 0 ? string.Empty : args[0])
             {
                 UseShellExecute = false,
                 WorkingDirectory = root

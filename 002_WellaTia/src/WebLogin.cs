@@ -102,7 +102,7 @@ namespace WellaTia {
                     if (File.Exists(configured)) {
                         var settings = Json.Object(File.ReadAllText(configured));
                         if (Credentials.AccountServer(Json.Str(settings, "server"))
-                            != "https://account.flowgames.example") {
+                            != Credentials.AccountOrigin) {
                             throw new InvalidOperationException();
                         }
                     }
@@ -110,7 +110,7 @@ namespace WellaTia {
                     // The site is told the challenge was seen before the stored session is
                     // checked, and a failure here aborts the whole flow.
                     Post(Site + "/api/login/seen", new { challenge = challenge });
-                    var session = Credentials.Load("https://account.flowgames.example");
+                    var session = Credentials.Load(Credentials.AccountOrigin);
                     if (session == null) {
                         MessageBox.Show(
                             "先にランチャーでアカウントの登録またはログインを完了してください。",
@@ -121,7 +121,7 @@ namespace WellaTia {
                     // Trades the stored account id and credential for the display name and bearer
                     // token used below.
                     var account = Post(
-                        "https://account.flowgames.example/api/launcher/session",
+                        Credentials.AccountOrigin + "/api/launcher/session",
                         new {
                             protocol = 1,
                             launcherVersion = "0.6.48",
@@ -148,7 +148,7 @@ namespace WellaTia {
                     }
 
                     var ticket = Post(
-                        "https://account.flowgames.example/api/launcher/web-ticket",
+                        Credentials.AccountOrigin + "/api/launcher/web-ticket",
                         new { challenge = challenge },
                         Json.Str(account, "token"));
                     string code = Json.Str(ticket, "code");

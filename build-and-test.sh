@@ -1,0 +1,6 @@
+#!/bin/sh
+# Builds every program into out/ and runs all tests under Mono with a virtual display.
+set -e
+cd "$(dirname "$0")"
+dotnet build WellaTia.slnx -c Release
+xvfb-run -a -s "-screen 0 1280x1024x24" mono "$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe" out/Launcher.Tests.dll -parallel none
