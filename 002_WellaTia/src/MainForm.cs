@@ -171,9 +171,11 @@ namespace WellaTia
             BackColor = Color.FromArgb(10, 11, 16);
             StartPosition = FormStartPosition.CenterScreen;
             Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath);
-            // Sizes are given in logical units and scaled to the monitor DPI.
-            Size = new Size(LogicalToDeviceUnits(1080), LogicalToDeviceUnits(700));
-            MinimumSize = new Size(LogicalToDeviceUnits(900), LogicalToDeviceUnits(600));
+            // Sizes are given in logical units and scaled to the screen DPI (read from a Graphics:
+            // Mono's Windows Forms has no LogicalToDeviceUnits).
+            float dpi; using (var g = Graphics.FromHwnd(IntPtr.Zero)) dpi = g.DpiX / 96f;
+            Size = new Size((int)(1080 * dpi), (int)(700 * dpi));
+            MinimumSize = new Size((int)(900 * dpi), (int)(600 * dpi));
             Controls.Add(web);
             LoadSettings();
             Load += async (s, e) => await InitWeb();
