@@ -180,7 +180,7 @@ namespace Microsoft.Web.WebView2.Core
                 else if (path == Bridge + "messages")
                 {
                     int after;
-                    string text = await Messages(int.TryParse(request.QueryString["after"], out after) ? after : int.MaxValue);
+                    string text = await Messages(int.TryParse(request.QueryString["after"], out after) ? after : (int?)null);
                     Send(response, "application/json; charset=utf-8", Encoding.UTF8.GetBytes(text));
                 }
                 else Resource(request, response);
@@ -197,10 +197,13 @@ namespace Microsoft.Web.WebView2.Core
         }
 
         /// <summary>
-        /// The messages numbered from after on, waiting up to 25 s for one when there is none yet.
+        /// The messages numbered from after on (without after: from now on), waiting up to 25 s for
+        /// one when there is none yet.
         /// </summary>
-        private async Task<string> Messages(int after)
+        private async Task<string> Messages(int? from)
         {
+            int after;
+            lock (messages) after = from ?? first + messages.Count;
             for (int round = 0; ; round++)
             {
                 Task wait;
