@@ -19,8 +19,15 @@ namespace StubServer
         public long Expires;
         /// <summary>Ids of friends, and of accounts whose friend request to this one is pending.</summary>
         public List<string> Friends = new List<string>(), Incoming = new List<string>();
-        /// <summary>The numeric uid the game uses for this account (also fit as its nucleus id).</summary>
-        public string Uid() { return (Convert.ToUInt64(Id.Substring(0, 13), 16) + 1).ToString(); }
+        /// <summary>
+        /// The numeric uid the game knows this account by: the first 13 hex digits of the SHA-256
+        /// of its id, plus 1, as NativeLobby.FriendNativeUid derives one.
+        /// </summary>
+        public string Uid()
+        {
+            using (var sha = SHA256.Create())
+                return (Convert.ToUInt64(string.Concat(sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(Id)).Select(b => b.ToString("x2"))).Substring(0, 13), 16) + 1).ToString();
+        }
     }
 
     internal sealed class Invite
