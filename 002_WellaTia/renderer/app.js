@@ -55,7 +55,9 @@
     if (!o.busy) prog = null;
     render();
   }
-  function refresh() { return run('overview').then(function (o) { apply(o, true); return o; }); }
+  function refresh() {
+    return run('overview').then(function (o) { apply(o, true); if (!S) show('retry', true); return o; });
+  }
 
   function render() {
     if (!S) return;
