@@ -87,7 +87,7 @@
       var p = prog, t = BUSY[busy] || busy;
       $('pbar').value = p && p.total ? p.done / p.total : 0;
       if (p) {
-        t += ' ' + p.done + ' / ' + p.total;
+        t += ' ' + (p.kind === 'launcherUpdate' ? size(p.done) + ' / ' + size(p.total) : p.done + ' / ' + p.total);
         if (p.elapsed > 0) t += ' ' + size(p.downloaded) + ' (' + size(p.downloaded / p.elapsed) + '/秒)';
         if (p.file) t += ' ' + p.file;
       }
@@ -144,6 +144,8 @@
     });
   }
 
+  function quietSocial() { loadSocial().catch(function () {}); }
+
   // 招待コード一覧は形がサーバー次第なので、配列の各項目を表示し id / code があればボタンを付ける。
   function renderInvites(r) {
     var list = [];
@@ -181,7 +183,7 @@
   }
   function poll() {
     every('private', S.gameRunning, 2000, function () { call('privateState').then(renderPrivate, function () {}); });
-    every('social', !!S.account, 15000, function () { loadSocial().catch(function () {}); });
+    every('social', !!S.account, 15000, quietSocial);
   }
 
   var KINDS = ['private_create', 'private_join', 'private_leave', 'private_mode', 'private_team', 'private_ready', 'private_start',
@@ -228,7 +230,7 @@
       });
     },
     social: function () { return loadSocial().catch(fail); },
-    partyLeave: function () { return run('partyLeave').then(function (r) { if (r) { say('パーティを抜けました'); loadSocial(); } }); },
+    partyLeave: function () { return run('partyLeave').then(function (r) { if (r) { say('パーティを抜けました'); quietSocial(); } }); },
     invites: function () { return run('invites').then(function (r) { if (r) renderInvites(r); }); },
     revokeInvite: function (el) { return run('revokeInvite', el.dataset.v).then(function (r) { if (r) { say('無効化しました'); ACT.invites(); } }); },
     copy: function (el) { return run('copy', el.dataset.v).then(function (r) { if (r) say('コピーしました'); }); },
@@ -242,7 +244,7 @@
     }
   };
   ['friendAccept', 'friendRemove', 'partyInvite', 'partyKick', 'partyJoin', 'partyDecline'].forEach(function (m) {
-    ACT[m] = function (el) { return run(m, el.dataset.v).then(function (r) { if (r) { say('送信しました'); loadSocial(); } }); };
+    ACT[m] = function (el) { return run(m, el.dataset.v).then(function (r) { if (r) { say('送信しました'); quietSocial(); } }); };
   });
 
   document.addEventListener('click', function (e) {
@@ -259,7 +261,7 @@
   form('servers', function (f) {
     run('saveServers', { server: f.server.value, downloads: f.downloads.value }).then(function (o) { if (o) { apply(o, true); say('保存しました'); } });
   });
-  form('freq', function (f) { run('friendRequest', f.name.value).then(function (r) { if (r) { say('申請しました'); f.name.value = ''; loadSocial(); } }); });
+  form('freq', function (f) { run('friendRequest', f.name.value).then(function (r) { if (r) { say('申請しました'); f.name.value = ''; quietSocial(); } }); });
   form('issue', function (f) {
     run('issueInvites', { count: parseInt(f.count.value, 10), days: parseInt(f.days.value, 10), label: f.label.value })
       .then(function (r) { if (r) renderInvites(r); });
