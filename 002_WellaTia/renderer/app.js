@@ -119,12 +119,13 @@
         '<button data-act="partyDecline" data-v="' + esc(i.party) + '">断る</button></div>';
     }).join('');
     if (inc.length) h += '<h3>フレンド申請</h3>' + inc.map(function (i) {
-      return '<div class="row">' + esc(i.name) + ' <button data-act="friendAccept" data-v="' + esc(i.id) + '">承認</button></div>';
+      return '<div class="row">' + esc(i.name) + ' <button data-act="friendAccept" data-v="' + esc(i.id) + '">承認</button>' +
+        '<button data-act="friendRemove" data-v="' + esc(i.id) + '">拒否</button></div>';
     }).join('');
     h += '<h3>フレンド (' + f.length + ')</h3>' + (f.length ? '' : '<p class="note">まだいません。</p>') + f.map(function (i) {
       return '<div class="row"><span class="' + (i.online ? 'on' : 'off') + '">●</span> ' + esc(i.name) + (i.party ? ' <span class="tag">パーティ</span>' : '') +
-        ' <button data-act="partyInvite" data-v="' + esc(i.id) + '">招待</button>' +
-        '<button data-act="partyKick" data-v="' + esc(i.id) + '">パーティから外す</button>' +
+        (i.party ? ' <button data-act="partyKick" data-v="' + esc(i.id) + '">パーティから外す</button>'
+          : ' <button data-act="partyInvite" data-v="' + esc(i.id) + '">パーティに招待</button>') +
         '<button data-act="friendRemove" data-v="' + esc(i.id) + '">削除</button></div>';
     }).join('');
     $('slists').innerHTML = h;
@@ -152,9 +153,11 @@
     Object.keys(r || {}).forEach(function (k) { if (Array.isArray(r[k])) list = list.concat(r[k]); });
     $('ilist').innerHTML = list.map(function (i) {
       if (typeof i !== 'object') return '<div class="row"><code>' + esc(i) + '</code> <button data-act="copy" data-v="' + esc(i) + '">コピー</button></div>';
-      var t = Object.keys(i).map(function (k) { return esc(k) + ': ' + esc(typeof i[k] === 'object' ? JSON.stringify(i[k]) : i[k]); }).join(' / ');
+      var t = i.code ? '<code>' + esc(i.code) + '</code> ' + esc([i.status, i.label, i.usedBy, i.expires && new Date(i.expires * 1000).toLocaleDateString()]
+        .filter(function (x) { return x; }).join(' / '))
+        : Object.keys(i).map(function (k) { return esc(k) + ': ' + esc(typeof i[k] === 'object' ? JSON.stringify(i[k]) : i[k]); }).join(' / ');
       return '<div class="row">' + t + (i.code ? ' <button data-act="copy" data-v="' + esc(i.code) + '">コピー</button>' : '') +
-        (i.id ? ' <button data-act="revokeInvite" data-v="' + esc(i.id) + '">無効化</button>' : '') + '</div>';
+        (i.id && (!i.status || i.status === 'open') ? ' <button data-act="revokeInvite" data-v="' + esc(i.id) + '">無効化</button>' : '') + '</div>';
     }).join('') || '<p class="note">なし</p>';
   }
 
