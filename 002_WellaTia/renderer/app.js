@@ -22,7 +22,7 @@
     game_connect_timeout: 'ゲームとの接続がタイムアウトしました', private_unavailable: 'カスタムマッチは利用できません',
     private_not_in_lobby: 'ロビーにいないためできません', private_full: 'ルームが満員です',
     too_many_friends: 'フレンドの上限に達しています', self: '自分自身には申請できません',
-    not_found: 'ユーザーが見つかりません', no_webview: 'ランチャーと通信できません'
+    not_found: '見つかりません', invalid_invite: '招待コードが正しくありません', forbidden: '権限がありません', no_webview: 'ランチャーと通信できません'
   };
   var BUSY = { install: 'インストール中', repair: '修復中', uninstall: 'アンインストール中', launcherUpdate: 'ランチャー更新中' };
 
@@ -224,7 +224,7 @@
     chooseDir: function () { return run('chooseDir').then(apply); },
     openFolder: function () { return run('openFolder'); },
     hd: function (el) {
-      return run('saveHdTextures', el.checked).then(function (o) { if (o) { apply(o); if (!$('plan').hidden) plan(); } else render(); });
+      return run('saveHdTextures', el.checked).then(function (o) { saved(o); if (o && !$('plan').hidden) plan(); });
     },
     updateLauncher: function () {
       return run('updateLauncher').then(function (r) {
@@ -269,8 +269,9 @@
     run('issueInvites', { count: parseInt(f.count.value, 10), days: parseInt(f.days.value, 10), label: f.label.value })
       .then(function (r) { if (r) renderInvites(r); });
   });
-  $('lang').addEventListener('change', function (e) { run('saveGameLanguage', e.target.value).then(function (o) { o ? apply(o) : render(); }); });
-  $('preset').addEventListener('change', function (e) { run('saveGraphicsPreset', e.target.value).then(function (o) { o ? apply(o) : render(); }); });
+  function saved(o) { if (o) { apply(o); say('保存しました'); } else render(); }
+  $('lang').addEventListener('change', function (e) { run('saveGameLanguage', e.target.value).then(saved); });
+  $('preset').addEventListener('change', function (e) { run('saveGraphicsPreset', e.target.value).then(saved); });
 
   window.bridge.on(function (name, data) {
     if (name === 'changed') apply(data);
