@@ -87,8 +87,8 @@
       var p = prog, t = BUSY[busy] || busy;
       $('pbar').value = p && p.total ? p.done / p.total : 0;
       if (p) {
-        t += ' ' + (p.kind === 'launcherUpdate' ? size(p.done) + ' / ' + size(p.total) : p.done + ' / ' + p.total);
-        if (p.elapsed > 0) t += ' ' + size(p.downloaded) + ' (' + size(p.downloaded / p.elapsed) + '/秒)';
+        t += ' ' + size(p.done) + ' / ' + size(p.total) + (p.total ? ' (' + Math.floor(p.done * 100 / p.total) + '%)' : '');
+        if (p.elapsed > 0) t += ' / ダウンロード ' + size(p.downloaded) + '（' + size(p.downloaded / p.elapsed) + '/秒）';
         if (p.file) t += ' ' + p.file;
       }
       $('ptext').textContent = t;
