@@ -9,7 +9,7 @@
     folder_not_writable: 'フォルダーに書き込めません', installed_elsewhere: 'インストール済みのためインストール先を変更できません',
     not_installed: 'インストールされていません', update_check_failed: '更新を確認できませんでした',
     update_required: 'アップデートが必要です', launcher_update_required: 'ランチャーの更新が必要です',
-    repair_needed: '修復が必要です', private_not_running: 'ゲームが起動していません', cancelled: '中止しました',
+    repair_needed: '修復が必要です', private_not_running: 'ゲームのロビーが起動していません', cancelled: '中止しました',
     network_error: 'サーバーに接続できません', server_error: 'サーバーエラー', unknown_error: '予期しないエラー',
     invalid_manifest: '配布データが正しくありません', unauthorized: '認証に失敗しました',
     release_not_found: '配布版が見つかりません', download_failed: 'ダウンロードに失敗しました',
@@ -176,6 +176,7 @@
       }
     }
     $('private').innerHTML = h;
+    show('privctl', p && p.available); if (!(p && p.available)) show('pout', false);
   }
 
   // ゲーム実行中は privateState を、登録済みなら social を定期的に取りに行く。
