@@ -24,6 +24,7 @@
     too_many_friends: 'フレンドの上限に達しています', self: '自分自身には申請できません',
     not_found: '見つかりません', invalid_invite: '招待コードが正しくありません', forbidden: '権限がありません', no_webview: 'ランチャーと通信できません'
   };
+  var INV = { open: '未使用', used: '使用済み', revoked: '無効', expired: '期限切れ' };
   var BUSY = { install: 'インストール中', repair: '修復中', uninstall: 'アンインストール中', launcherUpdate: 'ランチャー更新中' };
 
   function esc(s) { return String(s == null ? '' : s).replace(/[&<>"']/g, function (c) { return '&#' + c.charCodeAt(0) + ';'; }); }
@@ -153,7 +154,7 @@
     Object.keys(r || {}).forEach(function (k) { if (Array.isArray(r[k])) list = list.concat(r[k]); });
     $('ilist').innerHTML = list.map(function (i) {
       if (typeof i !== 'object') return '<div class="row"><code>' + esc(i) + '</code> <button data-act="copy" data-v="' + esc(i) + '">コピー</button></div>';
-      var t = i.code ? '<code>' + esc(i.code) + '</code> ' + esc([i.status, i.label, i.usedBy, i.expires && new Date(i.expires * 1000).toLocaleDateString()]
+      var t = i.code ? '<code>' + esc(i.code) + '</code> ' + esc([INV[i.status] || i.status, i.label, i.usedBy, i.expires && '期限 ' + new Date(i.expires * 1000).toLocaleDateString('ja-JP')]
         .filter(function (x) { return x; }).join(' / '))
         : Object.keys(i).map(function (k) { return esc(k) + ': ' + esc(typeof i[k] === 'object' ? JSON.stringify(i[k]) : i[k]); }).join(' / ');
       return '<div class="row">' + t + (i.code ? ' <button data-act="copy" data-v="' + esc(i.code) + '">コピー</button>' : '') +
