@@ -42,6 +42,7 @@ static HRESULT dialog_show(Dialog *self, void *owner)
 static HRESULT dialog_set_options(Dialog *self, uint32_t options) { self->options = options; return 0; }
 static HRESULT dialog_set_folder(Dialog *self, ShellItem *item)
 {
+    if (!item) return (HRESULT)0x80070057; /* E_INVALIDARG */
     free(self->folder);
     self->folder = strdup(item->path);
     return 0;
