@@ -85,6 +85,10 @@ namespace WellaTia
         private Dictionary<string, object> nativeReservation;
         private CancellationTokenSource nativeHeartbeat;
         /// <summary>
+        /// Turns a native game's bootstrap log into uploaded diagnostic events while it runs.
+        /// </summary>
+        private NativeDiagnostics diagnostics;
+        /// <summary>
         /// Covers the awaits in Play before game is assigned, so a second play or a name or server
         /// change cannot slip in.
         /// </summary>
@@ -1018,11 +1022,16 @@ namespace WellaTia
             // its presence later starts heartbeats.
             if (NativeGame.IsNative(status.Executable))
             {
-                nativeReservation = await Authed(t => Call("/api/launcher/play", new Dictionary<string, object>
+                nativeReservation = await Timed(() => Authed(t => Call("/api/launcher/play", new Dictionary<string, object>
                 {
                     { "gameVersion", status.Version }, { "lobbyProtocol", 1 },
-                }, t));
+                }, t)));
                 startInfo = NativeGame.Prepare(status.Executable, nativeReservation, gameLanguage, graphicsPreset);
+                // Bound after Prepare has emptied the log and before the game writes to it.
+                diagnostics = new NativeDiagnostics(server, status.Version,
+                    body => Timed(() => Authed(t => Call("/api/launcher/diagnostics", body, t))));
+                diagnostics.Account(Credentials.Load(server).Value.accountId);
+                diagnostics.Bind(nativeReservation, Path.GetDirectoryName(status.Executable));
                 // クラッシュで残った保存値を戻してから、今回の画質を適用する。
                 NativeGame.RestoreDisplay(NativeGame.VideoConfigPath());
                 NativeGame.ApplyVideoConfig(NativeGame.VideoConfigPath(), graphicsPreset);
@@ -1059,6 +1068,9 @@ namespace WellaTia
                     game = null;
                     activeLobby = null;
                     await ReleaseNative();
+                    var stopping = diagnostics;
+                    diagnostics = null;
+                    if (stopping != null) await stopping.StopAsync();
                     if (WindowState == FormWindowState.Minimized) WindowState = FormWindowState.Normal;
                     Emit("changed", Overview());
                 }));
@@ -1071,6 +1083,11 @@ namespace WellaTia
                 if (game != null) game.Dispose();
                 game = null;
                 throw new LauncherException("repair_needed");
+            }
+            if (nativeGame)
+            {
+                diagnostics.Start();
+                _ = NativeGame.RaiseGamePriority(Path.GetDirectoryName(status.Executable), game);
             }
             // Lobby clients heartbeat only until StartLobby cancels lobbyStarted; other clients
             // heartbeat until exit.
@@ -1098,6 +1115,20 @@ namespace WellaTia
                 throw;
             }
             finally { startingGame = false; }
+        }
+
+        /// <summary>
+        /// Adds the local tick a reply arrived at and its round trip, which
+        /// NativeDiagnostics.Synchronize reads to pair the clock with the reply's serverTimeMs.
+        /// </summary>
+        private static async Task<Dictionary<string, object>> Timed(Func<Task<Dictionary<string, object>>> call)
+        {
+            long sent = NativeDiagnostics.Tick();
+            var reply = await call();
+            long received = NativeDiagnostics.Tick();
+            reply["_receivedTick"] = received;
+            reply["_roundTripMs"] = received - sent;
+            return reply;
         }
 
         /// <summary>

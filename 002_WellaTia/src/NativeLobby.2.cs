@@ -407,6 +407,9 @@ thread void function() : ( data )
 			} catch (System.IO.IOException) {
 			}
 			System.IO.File.WriteAllText( System.IO.Path.Combine( platform, "apexflow_custom.txt" ), "0", Utf8 );
+			// Records the log length before sending, as SendScriptRun does, so that only this
+			// connect's sign-on line ends the travel.
+			try { arrivalOffset = new System.IO.FileInfo( System.IO.Path.Combine( platform, "logs", "s30_bootstrap.log" ) ).Length; } catch ( System.IO.IOException ) { arrivalOffset = 0; }
 			await Send("apexflow_custom_refresh\nconnect "+endpoint+"\n");
 			// Computed before place is overwritten, because it depends on the place being left.
 			reopenPrivateRoom = destination == "lobby" && place.StartsWith("private_", StringComparison.Ordinal);

@@ -71,6 +71,9 @@ namespace WellaTia {
             // The queue outlives each iteration, so events left behind while a return is pending
             // are handled on a later pass.
             Queue<string> events = new Queue<string>();
+            // The game has just signed on (MainForm waited for it), so the starting place's
+            // scripts go in first, as at the end of a travel.
+            try { await Arrive(); } catch (Exception) {}
             while (!cancel.IsCancellationRequested && !game.HasExited) {
                 try {
                     foreach (string line in ReadEvents()) events.Enqueue(line);
@@ -85,6 +88,8 @@ namespace WellaTia {
                         } catch (LauncherException exception) when (exception.Code == "invalid_request") {}
                         events.Dequeue();
                     }
+                    // Checked before the deadlines, so a travel that has just ended is not cancelled.
+                    if (traveling && SignedOn()) await Arrive();
                     // && binds tighter than ||, so this triggers when travel has outlasted
                     // travelDeadline or a gateway deadline is set and has passed.
                     if (traveling && DateTime.UtcNow > travelDeadline ||
@@ -165,6 +170,63 @@ namespace WellaTia {
                     return;
                 default: throw new LauncherException("invalid_request");
             }
+        }
+
+        /// <summary>
+        /// The bootstrap-log length before the travel's connect was sent; SignedOn reads from it.
+        /// </summary>
+        long arrivalOffset;
+        /// <summary>
+        /// True once the log holds the sign-on line the game writes when a connect has finished.
+        /// The offset follows the bytes read but stays one marker length short of their end, so a
+        /// line split between two reads is still found. A shorter log is read from the start.
+        /// </summary>
+        private bool SignedOn() {
+            const string marker = "[signon] result=1 state=8";
+            try {
+                using (FileStream stream = new FileStream(Path.Combine(platform, "logs", "s30_bootstrap.log"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete)) {
+                    if (stream.Length < arrivalOffset) arrivalOffset = 0;
+                    stream.Position = arrivalOffset;
+                    byte[] bytes = new byte[(int)(stream.Length - arrivalOffset)];
+                    int read = stream.Read(bytes, 0, bytes.Length);
+                    if (Utf8.GetString(bytes, 0, read).Contains(marker)) return true;
+                    arrivalOffset += Math.Max(0, read - marker.Length + 1);
+                    return false;
+                }
+            } catch (IOException) {
+                return false;
+            } catch (UnauthorizedAccessException) {
+                return false;
+            }
+        }
+        /// <summary>
+        /// Ends a travel and installs the scripts of the place arrived at. The lobby gets its
+        /// playlists (with the private panel where private modes exist), the friends entry and,
+        /// after a private match, the room view again. Elsewhere the lobby legend is applied and
+        /// the phase-door and shield helpers run, then the firing range, exploration, match-key,
+        /// private-aim and duel-tab helpers of that place.
+        /// </summary>
+        private async Task Arrive() {
+            traveling = false;
+            if (place == "lobby") {
+                // PrivatePanelScript uses the root variable InitScript declares, so both go in one script.
+                await RunUiScript(LobbyInitScript(explorationModes, duelQueueEnabled, rangeModes) + (privateModes.Length > 0 ? PrivatePanelScript : ""));
+                await RunFriendsMenuEntry();
+                if (reopenPrivateRoom) { reopenPrivateRoom = false; await ShowPrivateRoom(); }
+                return;
+            }
+            await RunUiScript(LegendApplyScript);
+            await RunPhaseDoorPose();
+            await RunCapacityShieldBar();
+            if (NativeGame.IsFiringRangePlace(place)) { await RunFiringRangeSettingsEntry(); await RunFiringRangeMouseAim(); }
+            if (place.StartsWith("explore_", StringComparison.Ordinal)) await RunExploreLegendKey();
+            if (MatchKeyPlaces.Contains(place) || place == DuelTabDestination) {
+                bool weapons = CanChooseTdmWeapons;
+                await RunMatchKeys(weapons);
+                if (weapons) await RunTdmWeaponEntry();
+            }
+            if (place.StartsWith("private_", StringComparison.Ordinal) && privateRoom != null) await RunPrivateMouseAim();
+            if (place == DuelTabDestination) duelTab = new DuelTabFeed(gatewayInstance);
         }
 
         /// <summary>
