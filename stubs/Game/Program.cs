@@ -48,7 +48,8 @@ namespace S30Stand
                     if (line.StartsWith("connect ", StringComparison.Ordinal)) Log("[signon] result=1 state=8");
                     else if (line == "apexflow_ui_run" || line == "apexflow_client_run")
                     {
-                        string script = File.ReadAllText(Path.Combine(platform, "apexflow_ui_script.txt"), Utf8);
+                        string path = Path.Combine(platform, "apexflow_ui_script.txt");
+                        string script = File.Exists(path) ? File.ReadAllText(path, Utf8) : "";
                         Log("[script-run] " + line);
                         Match sync = Regex.Match(script, @"apexflow_event cm_sync_ok (\d+)");
                         if (sync.Success) Event("cm_sync_ok", sync.Groups[1].Value);
