@@ -243,7 +243,10 @@ namespace WellaTia.Tests
             Script("apexflowShieldHudGeneration");
             Script("apexflowFRMenuGuard");
             Script("Account settings for this connection only");
-            Assert.Equal(2, Regex.Matches(File.ReadAllText(Path.Combine(Platform, "logs", "s30_bootstrap.log")), Regex.Escape("[signon] result=1 state=8")).Count);
+            // The game echoes the commands it consumed: the travel's connect followed the first one.
+            string log = File.ReadAllText(Path.Combine(Platform, "logs", "s30_bootstrap.log"));
+            Assert.Contains("] apexflow_custom_refresh\n] connect 127.0.0.1:37015\n[signon] result=1 state=8\n", log);
+            Assert.Equal(2, Regex.Matches(log, Regex.Escape("[signon] result=1 state=8")).Count);
 
             // The server sends the player back; the lobby's scripts are installed again.
             lock (calls) { state["destination"] = "lobby"; state["gatewayInstance"] = "lobby-2"; }

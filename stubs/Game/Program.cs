@@ -1,8 +1,9 @@
 /*
  * Stand-in for the game client (s30_launcher.exe): it plays the client's side of the file protocol
  * in platform/ beside the executable and nothing more. At start it empties the event file and logs
- * "local inbox ready". It then consumes platform/s30_command.txt (reads it, then deletes it) and,
- * per command line: "connect <endpoint>" logs "[signon] result=1 state=8"; "apexflow_ui_run" and
+ * "local inbox ready". It then consumes platform/s30_command.txt (reads it, then deletes it), echoes
+ * each command line to the log as the console does ("] <command>") and, per command line:
+ * "connect <endpoint>" logs "[signon] result=1 state=8"; "apexflow_ui_run" and
  * "apexflow_client_run" read apexflow_ui_script.txt and log "[script-run]", and a custom-room
  * script's "apexflow_event cm_sync_ok <rev>" is answered in the event file; "quit" exits with 0.
  * Other input (a player's clicks, dialog answers) is what a person or a test appends to
@@ -44,6 +45,7 @@ namespace S30Stand
                 foreach (string raw in commands.Split('\n'))
                 {
                     string line = raw.Trim();
+                    if (line.Length > 0) Log("] " + line);
                     if (line == "quit") return 0;
                     if (line.StartsWith("connect ", StringComparison.Ordinal)) Log("[signon] result=1 state=8");
                     else if (line == "apexflow_ui_run" || line == "apexflow_client_run")
