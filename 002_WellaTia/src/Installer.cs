@@ -224,13 +224,13 @@ internal static class Installer {
     }
 
     /// <summary>
-    /// The root gets exactly one trailing backslash, so "C:\Games" cannot prefix-match
+    /// The root gets exactly one trailing directory separator, so "C:\Games" cannot prefix-match
     /// "C:\GamesX\...". The combined path is fully resolved before the check. For example, root
     /// "C:\Games\" with "bin/app.exe" gives "C:\Games\bin\app.exe".
     /// </summary>
     private static string Target(string dir, string rel) {
-        string root = Path.GetFullPath(dir).TrimEnd('\\') + "\\";
-        string full = Path.GetFullPath(Path.Combine(root, rel.Replace('/', '\\')));
+        string root = Path.GetFullPath(dir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+        string full = Path.GetFullPath(Path.Combine(root, rel.Replace('/', Path.DirectorySeparatorChar)));
         if (!full.StartsWith(root, StringComparison.OrdinalIgnoreCase)) throw new LauncherException("invalid_manifest");
         return full;
     }
@@ -703,7 +703,7 @@ internal static class Installer {
         }
         // sweep downloads left under other (old layout) directories
         foreach (var f in Directory.EnumerateFiles(dir, "*.download", SearchOption.AllDirectories).ToList())
-            if (!f.Substring(dir.Length).TrimStart('\\').StartsWith(StateDir + "\\")) File.Delete(f);
+            if (!f.Substring(dir.Length).TrimStart(Path.DirectorySeparatorChar).StartsWith(StateDir + Path.DirectorySeparatorChar)) File.Delete(f);
         // The state directory goes last, so if an earlier delete throws, the state remains for
         // another attempt.
         Directory.Delete(Path.Combine(dir, StateDir), true);

@@ -67,7 +67,7 @@ internal sealed class NativeDiagnostics {
     public string TraceId { get { return traceId; } }
 
     public NativeDiagnostics(string server, string version, Func<Dictionary<string,object>,Task<Dictionary<string,object>>> send, string queueDirectory = null) {
-        this.server=server; this.version=version; this.send=send; queue=queueDirectory ?? Path.Combine(Credentials.LocalAppData, @"ApexExplorerLauncher\diagnostics\pending");
+        this.server=server; this.version=version; this.send=send; queue=queueDirectory ?? Path.Combine(Credentials.LocalAppData, "ApexExplorerLauncher", "diagnostics", "pending");
         windowStart=Tick();
     }
     /// <summary>
@@ -88,7 +88,7 @@ internal sealed class NativeDiagnostics {
         // previous traceId.
         string id=Json.Str(reservation,"traceId"); if(id!=null && Regex.IsMatch(id,"^[0-9a-f]{32}$")) traceId=id;
         // Resetting offset, pending and decoder starts reading the new log from its first byte.
-        Synchronize(reservation); logfile=Path.Combine(root,@"platform\logs\s30_bootstrap.log"); offset=0; pending=""; decoder.Reset();
+        Synchronize(reservation); logfile=Path.Combine(root,"platform","logs","s30_bootstrap.log"); offset=0; pending=""; decoder.Reset();
         // anchorServer is still 0 here if no reply has synchronized the clock.
         try { string dir=Path.GetDirectoryName(logfile); Directory.CreateDirectory(dir); File.WriteAllText(Path.Combine(dir,"diagnostic-session.json"), Json.Write(new Dictionary<string,object>{["traceId"]=traceId,["gameVersion"]=version,["serverTimeMs"]=anchorServer}), new UTF8Encoding(false)); }
         catch(IOException) {} catch(UnauthorizedAccessException) {}

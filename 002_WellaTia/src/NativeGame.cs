@@ -456,16 +456,16 @@ namespace WellaTia
         /// </summary>
         public static async Task RaiseGamePriority(string root, Process launcher)
         {
-            // Trailing backslashes are trimmed on both sides, so "C:\Game\" and "C:\Game" compare
+            // Trailing separators are trimmed on both sides, so "C:\Game\" and "C:\Game" compare
             // equal.
-            var dir = Path.GetFullPath(root).TrimEnd('\\');
+            var dir = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar);
             for (int i = 0; i < 120; i++)
             {
                 foreach (var proc in Process.GetProcessesByName("r5apex_dx12"))
                 {
                     try
                     {
-                        if (string.Equals(Path.GetDirectoryName(proc.MainModule.FileName).TrimEnd('\\'), dir,
+                        if (string.Equals(Path.GetDirectoryName(proc.MainModule.FileName).TrimEnd(Path.DirectorySeparatorChar), dir,
                             StringComparison.OrdinalIgnoreCase))
                         {
                             proc.PriorityClass = ProcessPriorityClass.High;
