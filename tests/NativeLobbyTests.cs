@@ -19,13 +19,12 @@ namespace WellaTia.Tests
     public class NativeLobbyTests : IDisposable
     {
         readonly string root = Path.Combine(Path.GetTempPath(), "lobby-" + Guid.NewGuid().ToString("N"));
-        readonly List<string> calls = new List<string>(), scripts = new List<string>();
+        readonly List<string> calls = new List<string>();
         readonly CancellationTokenSource cancel = new CancellationTokenSource();
-        int callCursor, scriptCursor;
-        long seq = 100;
-        Process game;
+        int callCursor;
+        Process process;
         Task run;
-        Thread watch;
+        GameFolder game;
         /// <summary>The session state the server returns from heartbeat and event.</summary>
         Dictionary<string, object> state = Json.Object("{\"destination\":\"lobby\",\"gatewayReady\":true,\"gatewayInstance\":\"lobby-1\",\"partyState\":{\"me\":\"1\",\"members\":[{\"uid\":\"1\",\"ready\":false,\"name\":\"Me\"}]}}");
         Dictionary<string, object> Room => Json.Obj(state, "privateMatch");
@@ -37,28 +36,11 @@ namespace WellaTia.Tests
             string exe = Path.Combine(root, "s30_launcher.exe");
             File.Copy(Path.Combine(TestPaths.Out, "s30_launcher.exe"), exe);
             var reservation = Json.Object("{\"session\":\"s-1\",\"endpoint\":\"127.0.0.1:37015\",\"name\":\"Me\",\"nucleusId\":\"42\",\"lobby\":true" + reservationExtra + "}");
-            game = Process.Start(NativeGame.Prepare(exe, reservation));
-            await NativeGame.Connect(game, reservation);
-            watch = new Thread(WatchScripts) { IsBackground = true };
-            watch.Start();
-            var lobby = new NativeLobby(game, reservation, Api);
+            process = Process.Start(NativeGame.Prepare(exe, reservation));
+            await NativeGame.Connect(process, reservation);
+            game = new GameFolder(Platform);
+            var lobby = new NativeLobby(process, reservation, Api);
             run = Task.Run(() => lobby.Run(cancel.Token));
-        }
-
-        /// <summary>Every script the launcher gives the game stays in the file for at least a second.</summary>
-        void WatchScripts()
-        {
-            string last = null, path = Path.Combine(Platform, "apexflow_ui_script.txt");
-            while (!cancel.IsCancellationRequested)
-            {
-                try
-                {
-                    string text = File.ReadAllText(path);
-                    if (text != last) lock (scripts) scripts.Add(last = text);
-                }
-                catch (IOException) { }
-                Thread.Sleep(20);
-            }
         }
 
         Task<Dictionary<string, object>> Api(string route, Dictionary<string, object> body)
@@ -120,23 +102,8 @@ namespace WellaTia.Tests
                 G("pistol", "mp_weapon_semipistol", "mp_weapon_shotgun_pistol")) + "]}");
         }
 
-        void Event(string kind, string value = "") =>
-            File.AppendAllText(Path.Combine(Platform, "apexflow_lobby_event.txt"), ++seq + " " + kind + " " + value + "\n");
-
-        static T Until<T>(Func<T> probe, string what) where T : class
-        {
-            var until = DateTime.UtcNow.AddSeconds(25);
-            while (DateTime.UtcNow < until)
-            {
-                T found = probe();
-                if (found != null) return found;
-                Thread.Sleep(50);
-            }
-            throw new TimeoutException("no " + what);
-        }
-
         /// <summary>The next server call, after those already matched, that contains every part.</summary>
-        string Call(params string[] parts) => Until(() =>
+        string Call(params string[] parts) => GameFolder.Until(() =>
         {
             lock (calls)
                 for (int i = callCursor; i < calls.Count; i++)
@@ -144,44 +111,30 @@ namespace WellaTia.Tests
             return null;
         }, string.Join(" ", parts) + " among " + string.Join("\n", calls));
 
-        /// <summary>The next script given to the game, after those already matched, that contains text.</summary>
-        string Script(string text) => Until(() =>
-        {
-            lock (scripts)
-                for (int i = scriptCursor; i < scripts.Count; i++)
-                    if (scripts[i].Contains(text)) { scriptCursor = i + 1; return scripts[i]; }
-            return null;
-        }, "script with " + text);
-
-        /// <summary>The id of the next dialog whose text contains text.</summary>
-        string Dialog(string text, string pattern = "\\+ \" (\\d+)\" \\)") => Regex.Match(Script(text), pattern).Groups[1].Value;
-
-        static string Hex(string text) => string.Concat(Encoding.UTF8.GetBytes(text).Select(b => b.ToString("x2")));
-
         [Fact]
         public async Task InviteAndFriendEventsAnswerTheirDialogsAndMalformedOnesAreDropped()
         {
             await Start();
-            Script("apexflowFriendsEntryWatcher");
-            Event("invite_open", "0");
+            game.Script("apexflowFriendsEntryWatcher");
+            game.Event("invite_open", "0");
             Call("/api/launcher/social");
-            Event("dialog_yes", Dialog("Ann をパーティに招待しますか"));
+            game.Event("dialog_yes", game.Dialog("Ann をパーティに招待しますか"));
             Call("/api/launcher/party/invite", "\"id\":\"acc-ann\"");
 
-            Event("invite_open", "friend_add");
-            Event("dialog_text", Dialog("Add a friend", "dialog_text (\\d+)_") + "_" + Hex("Bo"));
+            game.Event("invite_open", "friend_add");
+            game.Event("dialog_text", game.Dialog("Add a friend", "dialog_text (\\d+)_") + "_" + GameFolder.Hex("Bo"));
             Call("/api/launcher/users/search", "\"query\":\"Bo\"");
-            Event("dialog_yes", Dialog("Bo: send a friend request?"));
+            game.Event("dialog_yes", game.Dialog("Bo: send a friend request?"));
             Call("/api/launcher/friends/request", "\"id\":\"acc-bo\"");
 
             // Malformed events are dropped, so the event after them is still reached.
-            Event("dialog_yes", "x");
-            Event("invite_open");
-            Event("no_such_kind", "1");
+            game.Event("dialog_yes", "x");
+            game.Event("invite_open");
+            game.Event("no_such_kind", "1");
             File.AppendAllText(Path.Combine(Platform, "apexflow_lobby_event.txt"), "invite_open 0\n");
             // The friend grid's invite names the uid written to the friends cache.
-            Until(() => File.Exists(Path.Combine(Platform, "apexflow_friends.txt")) && File.ReadAllText(Path.Combine(Platform, "apexflow_friends.txt")).Contains("friend 1001 1 0 Ann") ? "" : null, "friends cache");
-            Event("invite_friend", "1001");
+            GameFolder.Until(() => (game.Read("apexflow_friends.txt") ?? "").Contains("friend 1001 1 0 Ann") ? "" : null, "friends cache");
+            game.Event("invite_friend", "1001");
             Call("/api/launcher/party/invite", "\"id\":\"acc-ann\"");
         }
 
@@ -189,19 +142,19 @@ namespace WellaTia.Tests
         public async Task CustomLobbyEventsBecomePrivateActions()
         {
             await Start(",\"privateModes\":[\"tdm_thunderdome\"]");
-            Script("apexflowPrivatePanel");
-            Event("cm_create");
+            game.Script("apexflowPrivatePanel");
+            game.Event("cm_create");
             Call("/api/launcher/play/event", "\"kind\":\"private_create\"", "\"customLobby\":true");
             // The room is shown in the game's custom lobby, which confirms it.
-            Script("customMatch_playerToken\", \"ROOM0001\"");
-            Until(() => File.ReadAllText(Path.Combine(Platform, "apexflow_lobby_event.txt")).Contains("cm_sync_ok") ? "" : null, "room confirmation");
-            Event("cm_ready", "1");
+            game.Script("customMatch_playerToken\", \"ROOM0001\"");
+            GameFolder.Until(() => game.Read("apexflow_lobby_event.txt").Contains("cm_sync_ok") ? "" : null, "room confirmation");
+            game.Event("cm_ready", "1");
             Call("/api/launcher/play/event", "\"kind\":\"private_ready\"", "\"value\":true");
-            Event("cm_start", "1");
+            game.Event("cm_start", "1");
             Call("/api/launcher/play/event", "\"kind\":\"private_start\"");
-            Event("cm_leave");
+            game.Event("cm_leave");
             Call("/api/launcher/play/event", "\"kind\":\"private_leave\"");
-            Script("CustomMatch_CloseLobbyMenu()");
+            game.Script("CustomMatch_CloseLobbyMenu()");
         }
 
         [Fact]
@@ -211,21 +164,21 @@ namespace WellaTia.Tests
             await Start(",\"privateModes\":[\"tdm_thunderdome\"]");
             // Events appended after a heartbeat come after its rules are applied.
             Call("/api/launcher/play/heartbeat");
-            Event("firing_range_settings", "0");
-            Event("dialog_yes", Dialog("Aim assist settings."));
+            game.Event("firing_range_settings", "0");
+            game.Event("dialog_yes", game.Dialog("Aim assist settings."));
             // Dismissing the mouse dialog goes back to the rules.
-            Event("dialog_dismiss", Dialog("Mouse aim assist Off"));
-            Event("dialog_yes", Dialog("Aim assist settings."));
-            Event("dialog_yes", Dialog("Mouse aim assist Off"));
+            game.Event("dialog_dismiss", game.Dialog("Mouse aim assist Off"));
+            game.Event("dialog_yes", game.Dialog("Aim assist settings."));
+            game.Event("dialog_yes", game.Dialog("Mouse aim assist Off"));
             Call("/api/launcher/play/event", "\"kind\":\"firing_range_rule\"", "\"kind\":\"aim\",\"mouse\":true,\"mouseSteps\":0,\"value\":null");
-            Script("Saved. Applied immediately.");
+            game.Script("Saved. Applied immediately.");
 
             // In a weapon room the same footer opens the picker; a pick becomes the loadout.
-            Event("cm_create");
+            game.Event("cm_create");
             Call("/api/launcher/play/event", "\"kind\":\"private_create\"");
-            Event("firing_range_settings", "0");
+            game.Event("firing_range_settings", "0");
             Call("/api/launcher/private/catalog");
-            Event("dialog_text", Dialog("root.afPickDialog <-", "root.afPickDialog <- (\\d+)") + "_" + Hex("0"));
+            game.Event("dialog_text", game.Dialog("root.afPickDialog <-", "root.afPickDialog <- (\\d+)") + "_" + GameFolder.Hex("0"));
             Call("/api/launcher/play/event", "\"kind\":\"private_loadout\"", "\"slot\":\"primary\",\"weapon\":\"mp_weapon_rspn101\"");
         }
 
@@ -233,34 +186,34 @@ namespace WellaTia.Tests
         public async Task APlaylistChoiceTravelsAndTheArrivalInstallsThePlacesScripts()
         {
             await Start();
-            Script("apexflowLobbyWatcher");
-            Script("apexflowFriendsEntryWatcher");
-            Event("selected", "-af_firing_range-0");
+            game.Script("apexflowLobbyWatcher");
+            game.Script("apexflowFriendsEntryWatcher");
+            game.Event("selected", "-af_firing_range-0");
             Call("/api/launcher/play/event", "\"kind\":\"selected\",\"playlist\":\"-af_firing_range-0\"");
             // The game reports the finished connect in its log; then the range's scripts follow.
-            Script("lobby-legend-applied");
-            Script("apexflowPhaseDoorPoseGeneration");
-            Script("apexflowShieldHudGeneration");
-            Script("apexflowFRMenuGuard");
-            Script("Account settings for this connection only");
+            game.Script("lobby-legend-applied");
+            game.Script("apexflowPhaseDoorPoseGeneration");
+            game.Script("apexflowShieldHudGeneration");
+            game.Script("apexflowFRMenuGuard");
+            game.Script("Account settings for this connection only");
             // The game echoes the commands it consumed: the travel's connect followed the first one.
-            string log = File.ReadAllText(Path.Combine(Platform, "logs", "s30_bootstrap.log"));
+            string log = game.Log;
             Assert.Contains("] apexflow_custom_refresh\n] connect 127.0.0.1:37015\n[signon] result=1 state=8\n", log);
             Assert.Equal(2, Regex.Matches(log, Regex.Escape("[signon] result=1 state=8")).Count);
 
             // The server sends the player back; the lobby's scripts are installed again.
             lock (calls) { state["destination"] = "lobby"; state["gatewayInstance"] = "lobby-2"; }
-            Script("apexflowLobbyWatcher");
-            Script("apexflowFriendsEntryWatcher");
+            game.Script("apexflowLobbyWatcher");
+            game.Script("apexflowFriendsEntryWatcher");
             Assert.DoesNotContain(calls.ToArray(), c => c.Contains("\"kind\":\"cancel\""));
         }
 
         public void Dispose()
         {
             cancel.Cancel();
-            try { if (game != null && !game.HasExited) game.Kill(); } catch (InvalidOperationException) { }
+            try { if (process != null && !process.HasExited) process.Kill(); } catch (InvalidOperationException) { }
             try { run?.Wait(5000); } catch (AggregateException) { }
-            watch?.Join(2000);
+            game?.Dispose();
             try { Directory.Delete(root, true); } catch (IOException) { }
         }
     }
