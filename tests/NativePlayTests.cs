@@ -160,6 +160,7 @@ namespace WellaTia.Tests
             Served("POST /api/launcher/users/search 200");
             game.Event("dialog_yes", game.Dialog("Charlie: send a friend request?"));
             Served("POST /api/launcher/friends/request 200", 2);
+            game.Script("Charlie: friend request sent.");
             Assert.Contains("Alpha", ((object[])Other(token, "/api/launcher/social")["friends"]).Cast<Dictionary<string, object>>().Select(x => (string)x["name"]));
         }
 
@@ -214,7 +215,8 @@ namespace WellaTia.Tests
             game.Script("apexflowLobbyWatcher");
             GameFolder.Until(() => PrivateState()["inLobby"] as bool? == true ? "" : null, "return to the lobby");
             game.Event("cm_leave");
-            GameFolder.Until(() => PrivateState()["room"] == null ? "" : null, "room left");
+            game.Script("CustomMatch_CloseLobbyMenu()");
+            Assert.Null(PrivateState()["room"]);
         }
 
         [Fact]

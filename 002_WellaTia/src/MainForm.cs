@@ -1069,9 +1069,9 @@ namespace WellaTia
                     if (nativeHeartbeat != null) nativeHeartbeat.Cancel();
                     game = null;
                     activeLobby = null;
-                    await ReleaseNative();
                     var stopping = diagnostics;
                     diagnostics = null;
+                    await ReleaseNative();
                     if (stopping != null) await stopping.StopAsync();
                     if (WindowState == FormWindowState.Minimized) WindowState = FormWindowState.Normal;
                     Emit("changed", Overview());

@@ -65,13 +65,24 @@ namespace WellaTia.Tests
         }
 
         /// <summary>The next script given to the game, after those already matched, that contains text.</summary>
-        public string Script(string text) => Until(() =>
+        public string Script(string text)
         {
-            lock (scripts)
-                for (int i = cursor; i < scripts.Count; i++)
-                    if (scripts[i].Contains(text)) { cursor = i + 1; return scripts[i]; }
-            return null;
-        }, "script with " + text);
+            try
+            {
+                return Until(() =>
+                {
+                    lock (scripts)
+                        for (int i = cursor; i < scripts.Count; i++)
+                            if (scripts[i].Contains(text)) { cursor = i + 1; return scripts[i]; }
+                    return null;
+                }, "script with " + text);
+            }
+            catch (TimeoutException e)
+            {
+                lock (scripts) throw new TimeoutException(e.Message + " after " + cursor + " of " + scripts.Count + " scripts:\n" +
+                    string.Join("\n", scripts.Select(x => x.Length > 100 ? x.Substring(0, 100) : x)) + "\nlog:\n" + Log);
+            }
+        }
 
         /// <summary>The id of the next dialog whose script contains text: an AskInGame answer id by default.</summary>
         public string Dialog(string text, string pattern = "\\+ \" (\\d+)\" \\)") => Regex.Match(Script(text), pattern).Groups[1].Value;
