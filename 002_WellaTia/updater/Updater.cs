@@ -76,6 +76,8 @@ internal static class Updater {
             // No process has that id any more.
         } catch (InvalidOperationException) {
             // It exited between the lookup and the start-time read.
+        } catch (System.ComponentModel.Win32Exception) {
+            // Its start time cannot be read, so it belongs to another user and is not the launcher.
         }
     }
 
