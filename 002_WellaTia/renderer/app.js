@@ -71,7 +71,7 @@
     show('acct', !!acc);
     if (acc) { $('aname').textContent = acc.name || '(名前なし)'; show('aadmin', acc.admin); }
     show('reg', !acc && sessionError === 'not_registered');
-    show('setname', !acc && sessionError === 'needs_name');
+    show('setname', sessionError === 'needs_name' || !!acc && !acc.name);
     show('sesserr', !!sessionError && sessionError !== 'not_registered' && sessionError !== 'needs_name');
     if (sessionError) $('sesstext').textContent = errText(sessionError);
     // ゲームの状態
