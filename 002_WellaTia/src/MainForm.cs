@@ -85,6 +85,10 @@ namespace WellaTia
         private Dictionary<string, object> nativeReservation;
         private CancellationTokenSource nativeHeartbeat;
         /// <summary>
+        /// Turns a native game's bootstrap log into uploaded diagnostic events while it runs.
+        /// </summary>
+        private NativeDiagnostics diagnostics;
+        /// <summary>
         /// Covers the awaits in Play before game is assigned, so a second play or a name or server
         /// change cannot slip in.
         /// </summary>
@@ -171,9 +175,11 @@ namespace WellaTia
             BackColor = Color.FromArgb(10, 11, 16);
             StartPosition = FormStartPosition.CenterScreen;
             Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath);
-            // Sizes are given in logical units and scaled to the monitor DPI.
-            Size = new Size(LogicalToDeviceUnits(1080), LogicalToDeviceUnits(700));
-            MinimumSize = new Size(LogicalToDeviceUnits(900), LogicalToDeviceUnits(600));
+            // Sizes are given in logical units and scaled to the screen DPI (read from a Graphics:
+            // Mono's Windows Forms has no LogicalToDeviceUnits).
+            float dpi; using (var g = Graphics.FromHwnd(IntPtr.Zero)) dpi = g.DpiX / 96f;
+            Size = new Size((int)(1080 * dpi), (int)(700 * dpi));
+            MinimumSize = new Size((int)(900 * dpi), (int)(600 * dpi));
             Controls.Add(web);
             LoadSettings();
             Load += async (s, e) => await InitWeb();
@@ -1018,11 +1024,16 @@ namespace WellaTia
             // its presence later starts heartbeats.
             if (NativeGame.IsNative(status.Executable))
             {
-                nativeReservation = await Authed(t => Call("/api/launcher/play", new Dictionary<string, object>
+                nativeReservation = await Timed(() => Authed(t => Call("/api/launcher/play", new Dictionary<string, object>
                 {
                     { "gameVersion", status.Version }, { "lobbyProtocol", 1 },
-                }, t));
+                }, t)));
                 startInfo = NativeGame.Prepare(status.Executable, nativeReservation, gameLanguage, graphicsPreset);
+                // Bound after Prepare has emptied the log and before the game writes to it.
+                diagnostics = new NativeDiagnostics(server, status.Version,
+                    body => Timed(() => Authed(t => Call("/api/launcher/diagnostics", body, t))));
+                diagnostics.Account(Credentials.Load(server).Value.accountId);
+                diagnostics.Bind(nativeReservation, Path.GetDirectoryName(status.Executable));
                 // クラッシュで残った保存値を戻してから、今回の画質を適用する。
                 NativeGame.RestoreDisplay(NativeGame.VideoConfigPath());
                 NativeGame.ApplyVideoConfig(NativeGame.VideoConfigPath(), graphicsPreset);
@@ -1059,6 +1070,9 @@ namespace WellaTia
                     game = null;
                     activeLobby = null;
                     await ReleaseNative();
+                    var stopping = diagnostics;
+                    diagnostics = null;
+                    if (stopping != null) await stopping.StopAsync();
                     if (WindowState == FormWindowState.Minimized) WindowState = FormWindowState.Normal;
                     Emit("changed", Overview());
                 }));
@@ -1071,6 +1085,11 @@ namespace WellaTia
                 if (game != null) game.Dispose();
                 game = null;
                 throw new LauncherException("repair_needed");
+            }
+            if (nativeGame)
+            {
+                diagnostics.Start();
+                _ = NativeGame.RaiseGamePriority(Path.GetDirectoryName(status.Executable), game);
             }
             // Lobby clients heartbeat only until StartLobby cancels lobbyStarted; other clients
             // heartbeat until exit.
@@ -1098,6 +1117,20 @@ namespace WellaTia
                 throw;
             }
             finally { startingGame = false; }
+        }
+
+        /// <summary>
+        /// Adds the local tick a reply arrived at and its round trip, which
+        /// NativeDiagnostics.Synchronize reads to pair the clock with the reply's serverTimeMs.
+        /// </summary>
+        private static async Task<Dictionary<string, object>> Timed(Func<Task<Dictionary<string, object>>> call)
+        {
+            long sent = NativeDiagnostics.Tick();
+            var reply = await call();
+            long received = NativeDiagnostics.Tick();
+            reply["_receivedTick"] = received;
+            reply["_roundTripMs"] = received - sent;
+            return reply;
         }
 
         /// <summary>
