@@ -18,6 +18,13 @@ namespace StubServer
     internal static partial class Server
     {
         static void StartPlay() { Play.Start(); }
+
+        /// <summary>The account and the other members of its party.</summary>
+        public static IEnumerable<Account> PartyMembers(Account account)
+        {
+            var party = PartyOf(account);
+            return new[] { account }.Concat(party == null ? new Account[0] : party.Members.Where(id => id != account.Id).Select(ById).Where(a => a != null));
+        }
     }
 
     internal static class Play
@@ -75,6 +82,7 @@ namespace StubServer
             Server.Route("POST /api/launcher/play/leave", Authed((account, body) => { End(Find(account, body)); return new Dictionary<string, object>(); }));
             Server.Route("GET /api/launcher/private/catalog", Authed((account, body) => Catalog));
             Server.Route("POST /api/launcher/diagnostics", Authed(Diagnose));
+            Server.Playing = account => Sessions.Values.Any(s => s.Account.Id == account.Id);
         }
 
         static Func<Request, Reply> Authed(Func<Account, Dictionary<string, object>, object> handler)
@@ -94,7 +102,7 @@ namespace StubServer
 
         static object Reserve(Account account, Dictionary<string, object> body)
         {
-            var session = new Session { Id = Hex(16), Account = account, Uid = NucleusId(account.Id), Instance = Hex(8), Seen = DateTime.UtcNow };
+            var session = new Session { Id = Hex(16), Account = account, Uid = account.Uid(), Instance = Hex(8), Seen = DateTime.UtcNow };
             Sessions[session.Id] = session;
             return new Dictionary<string, object>
             {
@@ -181,8 +189,8 @@ namespace StubServer
             return new Dictionary<string, object>
             {
                 { "destination", session.Place }, { "gatewayReady", true }, { "gatewayInstance", session.Instance },
-                { "partyState", new Dictionary<string, object> { { "me", session.Uid }, { "playlist", session.Playlist }, { "members", new[] {
-                    new Dictionary<string, object> { { "uid", session.Uid }, { "ready", DuelWaiting.Contains(session) }, { "name", session.Account.Name } } } } } },
+                { "partyState", new Dictionary<string, object> { { "me", session.Uid }, { "playlist", session.Playlist }, { "members", Server.PartyMembers(session.Account)
+                    .Select(a => new Dictionary<string, object> { { "uid", a.Uid() }, { "ready", DuelWaiting.Any(s => s.Account.Id == a.Id) }, { "name", a.Name } }).ToArray() } } },
                 { "privateMatch", room == null ? null : RoomState(room, session) }, { "privateRoomProtocol", RoomProtocol },
                 { "firingRangeRules", Rules(session.Account) }, { "explorationModes", ExplorationModes }, { "rangeModes", RangeModes },
                 { "duelQueueEnabled", true },
@@ -442,11 +450,5 @@ namespace StubServer
         static long Now() { return DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(); }
         static byte[] Bytes(int count) { var bytes = new byte[count]; using (var random = RandomNumberGenerator.Create()) random.GetBytes(bytes); return bytes; }
         static string Hex(int bytes) { return string.Concat(Bytes(bytes).Select(b => b.ToString("x2"))); }
-        /// <summary>A stable digit string per account: 13 hex digits of its SHA-256, plus 1.</summary>
-        static string NucleusId(string account)
-        {
-            using (var sha = SHA256.Create())
-                return (Convert.ToUInt64(string.Concat(sha.ComputeHash(Encoding.UTF8.GetBytes(account)).Take(7).Select(b => b.ToString("x2"))).Substring(0, 13), 16) + 1).ToString();
-        }
     }
 }
