@@ -62,6 +62,11 @@ namespace StubServer
             Start(args[2]);
             var listener = new HttpListener();
             listener.Prefixes.Add("http://127.0.0.1:" + int.Parse(args[0]) + "/");
+            // The launcher's own https names arrive through the TLS proxy of stubs/tls with their
+            // own Host header, where the hosts file points them at this machine.
+            foreach (var name in new[] { "account.evlanix.example", "bugs.flowgames.example" })
+                try { if (Array.IndexOf(Dns.GetHostAddresses(name), IPAddress.Loopback) >= 0) listener.Prefixes.Add("http://" + name + ":" + int.Parse(args[0]) + "/"); }
+                catch (System.Net.Sockets.SocketException) { }
             listener.Start();
             Console.WriteLine("listening http://127.0.0.1:" + args[0] + "/ data " + DataDir);
             while (true)
