@@ -1,16 +1,80 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace WellaTia.Tests
 {
     /// <summary>The jobs that end in a Windows call, run against the stand-ins in stubs/native.</summary>
-    public class WindowsCallsTests
+    public class WindowsCallsTests : IDisposable
     {
+        private readonly List<string> folders = new List<string>();
+        private string Profile;
+
+        [Fact]
+        public void AttentionFlashesTheWindowWhileItDoesNotHoldTheFocus()
+        {
+            using (var launcher = Launcher(Folder(), null))
+            {
+                Assert.Equal(true, launcher.Call("attention"));
+                Assert.DoesNotContain("FlashWindowEx", launcher.Output);
+                // The uninstall question stays open (nobody answers it) and takes the focus.
+                Task.Run(() => launcher.Call("uninstall", new Dictionary<string, object>()));
+                for (int i = 0; i < 50 && !launcher.Output.Contains("FlashWindowEx"); i++)
+                {
+                    Assert.Equal(true, launcher.Call("attention"));
+                    Thread.Sleep(200);
+                }
+                Assert.Contains("FlashWindowEx window", launcher.Output);
+            }
+        }
+
+        [Fact]
+        public void OpenFolderShowsTheInstallFolder()
+        {
+            var install = Folder();
+            File.WriteAllText(Path.Combine(install, "r5apex.exe"), "");
+            using (var launcher = Launcher(install, null))
+            {
+                Assert.Equal(true, launcher.Call("openFolder"));
+                Assert.Contains("Explorer: " + install + "\n  r5apex.exe", Wait(launcher, "r5apex.exe"));
+            }
+        }
+
+        [Fact]
+        public void ChooseDirMovesTheInstallFolderToTheChosenEmptyFolder()
+        {
+            var chosen = Folder();
+            using (var launcher = Launcher(Folder(), chosen))
+                Assert.Equal(chosen, InstallDir(launcher.Call("chooseDir")));
+            Assert.Contains(Json(chosen), File.ReadAllText(Path.Combine(Profile, "launcher.json")));
+        }
+
+        [Fact]
+        public void ChooseDirUsesASubfolderOfANonEmptyFolderRefusesAnUnwritableOneAndKeepsTheFolderOnCancel()
+        {
+            var install = Folder();
+            var chosen = Folder();
+            File.WriteAllText(Path.Combine(chosen, "notes.txt"), "");
+            using (var launcher = Launcher(install, chosen))
+                Assert.Equal(Path.Combine(chosen, "ApexFlowGame"), InstallDir(launcher.Call("chooseDir")));
+            // Root may write almost anywhere, but not into /proc.
+            using (var launcher = Launcher(install, "/proc"))
+            {
+                var error = (Dictionary<string, object>)launcher.Call("chooseDir");
+                Assert.Equal("folder_not_writable", error["error"]);
+                Assert.Equal("/proc/ApexFlowGame", error["detail"]);
+            }
+            using (var launcher = Launcher(install, null))
+                Assert.Equal(install, InstallDir(launcher.Call("chooseDir")));
+        }
+
         [Fact]
         public void PlayKeepsTheVideoconfigUnderSavedGames()
         {
-            var home = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            var home = Folder();
             var old = Environment.GetEnvironmentVariable("USERPROFILE");
             Environment.SetEnvironmentVariable("USERPROFILE", home);
             try
@@ -36,11 +100,7 @@ namespace WellaTia.Tests
                 Assert.Equal("1", NativeGame.ReadSetting(text, "mat_picmip"));
                 Assert.Null(NativeGame.ReadSetting(text, "csm_enabled"));
             }
-            finally
-            {
-                Environment.SetEnvironmentVariable("USERPROFILE", old);
-                Directory.Delete(home, true);
-            }
+            finally { Environment.SetEnvironmentVariable("USERPROFILE", old); }
         }
 
         [Fact]
@@ -50,6 +110,52 @@ namespace WellaTia.Tests
             var tick = NativeDiagnostics.Tick();
             Assert.InRange(tick / 1000.0, uptime - 5, uptime + 5);
             Assert.True(NativeDiagnostics.Tick() >= tick);
+        }
+
+        private string Folder()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "windows-calls-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            folders.Add(dir);
+            return dir;
+        }
+
+        public void Dispose()
+        {
+            foreach (var dir in folders) Directory.Delete(dir, true);
+        }
+
+        private static string Json(string text) => new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(text);
+
+        /// <summary>
+        /// The launcher with its install folder set, servers where nothing listens, and the start
+        /// command's additions: out/ for the native stand-ins and explorer.exe, and the folder
+        /// the dialog's user chooses (null: the user cancels).
+        /// </summary>
+        private LauncherHost Launcher(string installDir, string choice)
+        {
+            Profile = Profile ?? Folder();
+            var closed = Json("http://127.0.0.1:" + LauncherHost.FreePort());
+            File.WriteAllText(Path.Combine(Profile, "launcher.json"), "{\"server\":" + closed + ",\"downloads\":" + closed + ",\"installDir\":" + Json(installDir) + "}");
+            var env = new Dictionary<string, string>
+            {
+                { "LD_LIBRARY_PATH", TestPaths.Out },
+                { "PATH", TestPaths.Out + ":" + Environment.GetEnvironmentVariable("PATH") },
+            };
+            if (choice != null) env["FOLDER_DIALOG_CHOICE"] = choice;
+            return LauncherHost.Start(Profile, Profile, env);
+        }
+
+        private static string InstallDir(object overview)
+        {
+            return (string)((Dictionary<string, object>)((Dictionary<string, object>)overview)["settings"])["installDir"];
+        }
+
+        /// <summary>The launcher's output once it holds the text (the stand-ins print from its process).</summary>
+        private static string Wait(LauncherHost launcher, string text)
+        {
+            for (int i = 0; i < 100 && !launcher.Output.Contains(text); i++) Thread.Sleep(100);
+            return launcher.Output;
         }
     }
 }
