@@ -58,6 +58,7 @@ namespace WellaTia.Tests
                         Assert.Equal("Alice", Obj(registered, "account")["name"]);
                         Assert.Equal(true, Obj(registered, "account")["admin"]);
                         Assert.Equal("1.0.0", Obj(registered, "status")["latest"]);
+                        Assert.Contains("POST /api/launcher/register 200", server.Output);
                         Assert.Equal(true, Obj(registered, "settings")["hdOffered"]);
 
                         // A fresh launcher session for the stored credential.
