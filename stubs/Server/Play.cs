@@ -102,14 +102,14 @@ namespace StubServer
 
         static object Reserve(Account account, Dictionary<string, object> body)
         {
-            var session = new Session { Id = Hex(16), Account = account, Uid = account.Uid(), Instance = Hex(8), Seen = DateTime.UtcNow };
+            var session = new Session { Id = Server.Hex(16), Account = account, Uid = account.Uid(), Instance = Server.Hex(8), Seen = DateTime.UtcNow };
             Sessions[session.Id] = session;
             return new Dictionary<string, object>
             {
                 { "session", session.Id }, { "lobby", Number(body, "lobbyProtocol") == 1 }, { "name", account.Name },
                 { "nucleusId", session.Uid }, { "endpoint", "127.0.0.1:" + GamePort }, { "destination", session.Place },
                 { "privateModes", PrivateModes }, { "privateRoomProtocol", RoomProtocol }, { "explorationModes", ExplorationModes },
-                { "rangeModes", RangeModes }, { "duelQueueEnabled", true }, { "traceId", Hex(16) }, { "serverTimeMs", Now() },
+                { "rangeModes", RangeModes }, { "duelQueueEnabled", true }, { "traceId", Server.Hex(16) }, { "serverTimeMs", Now() },
             };
         }
 
@@ -148,13 +148,13 @@ namespace StubServer
         {
             var mode = Regex.Match(playlist, "^-af_([a-z_]+)-0$").Groups[1].Value;
             if (session.Place != "lobby") throw Refuse("invalid_request");
-            if (mode == "firing_range" || RangeModes.Contains(mode) || ExplorationModes.Contains(mode)) Travel(session, mode, Hex(8));
+            if (mode == "firing_range" || RangeModes.Contains(mode) || ExplorationModes.Contains(mode)) Travel(session, mode, Server.Hex(8));
             else if (mode == DuelMode) { if (!DuelWaiting.Contains(session)) DuelWaiting.Add(session); }
             else throw Refuse("invalid_request");
             session.Playlist = playlist;
             if (DuelWaiting.Count < 2) return;
             // Two waiting players make a match: both travel to the duel server.
-            var match = DuelWaiting.Take(2).ToList(); var instance = Hex(8);
+            var match = DuelWaiting.Take(2).ToList(); var instance = Server.Hex(8);
             foreach (var player in match) { Travel(player, DuelPlace, instance); player.Duel = match; }
         }
 
@@ -175,7 +175,7 @@ namespace StubServer
         static void Return(Session session)
         {
             LeaveDuel(session);
-            if (session.Place != "lobby") Travel(session, "lobby", Hex(8));
+            if (session.Place != "lobby") Travel(session, "lobby", Server.Hex(8));
             var room = session.Room;
             if (room != null && room.Running && room.Members.All(m => m.Place == "lobby")) room.Running = false;
         }
@@ -265,7 +265,7 @@ namespace StubServer
             {
                 if (!room.Running) return;
                 room.Running = false;
-                foreach (var member in room.Members.Where(m => m.Place != "lobby")) Travel(member, "lobby", Hex(8));
+                foreach (var member in room.Members.Where(m => m.Place != "lobby")) Travel(member, "lobby", Server.Hex(8));
             }
             else if (kind == "private_kick")
             {
@@ -329,7 +329,7 @@ namespace StubServer
             string place = Destination(room.Mode);
             if (Rooms.Values.Any(r => r != room && r.Running && Destination(r.Mode) == place)) throw Refuse("private_busy");
             room.Running = true;
-            string instance = Hex(8);
+            string instance = Server.Hex(8);
             foreach (var member in room.Members) { member.Team = teams[member]; Travel(member, place, instance); }
         }
 
@@ -423,7 +423,7 @@ namespace StubServer
             var events = Get(body, "events") as object[];
             if (events == null || events.Length == 0) throw Refuse("invalid_diagnostics");
             string trace = Text(body, "traceId");
-            if (trace == null || !Regex.IsMatch(trace, "^[0-9a-f]{32}$")) trace = Hex(16);
+            if (trace == null || !Regex.IsMatch(trace, "^[0-9a-f]{32}$")) trace = Server.Hex(16);
             var accepted = new List<string>();
             foreach (var item in events.OfType<Dictionary<string, object>>())
             {
@@ -449,6 +449,5 @@ namespace StubServer
         }
         static long Now() { return DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(); }
         static byte[] Bytes(int count) { var bytes = new byte[count]; using (var random = RandomNumberGenerator.Create()) random.GetBytes(bytes); return bytes; }
-        static string Hex(int bytes) { return string.Concat(Bytes(bytes).Select(b => b.ToString("x2"))); }
     }
 }
