@@ -206,7 +206,7 @@ namespace WellaTia.Tests
 
             public static Rig Start(IDictionary<string, string> env = null)
             {
-                var rig = new Rig { Root = Path.Combine(Path.GetTempPath(), "install-jobs-" + Guid.NewGuid().ToString("N")) };
+                var rig = new Rig { Root = TestPaths.Temp("install-jobs") };
                 try
                 {
                     rig.LocalAppData = Path.Combine(rig.Root, "local");

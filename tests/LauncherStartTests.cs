@@ -12,7 +12,7 @@ namespace WellaTia.Tests
         [Fact]
         public void ServesThePageAndAnswersOverviewThroughTheBridge()
         {
-            string profile = Path.Combine(Path.GetTempPath(), "launcher-start-" + Guid.NewGuid().ToString("N"));
+            string profile = TestPaths.Temp("launcher-start");
             Directory.CreateDirectory(profile);
             // Nothing listens there, so the server calls fail at once.
             string closed = "http://127.0.0.1:" + LauncherHost.FreePort();

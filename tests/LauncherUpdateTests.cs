@@ -172,7 +172,7 @@ namespace WellaTia.Tests
 
         private string NewFolder()
         {
-            string dir = Path.Combine(Path.GetTempPath(), "launcher-update-" + Guid.NewGuid().ToString("N"));
+            string dir = TestPaths.Temp("launcher-update");
             Directory.CreateDirectory(dir);
             folders.Add(dir);
             return dir;

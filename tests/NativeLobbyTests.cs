@@ -18,7 +18,7 @@ namespace WellaTia.Tests
     /// </summary>
     public class NativeLobbyTests : IDisposable
     {
-        readonly string root = Path.Combine(Path.GetTempPath(), "lobby-" + Guid.NewGuid().ToString("N"));
+        readonly string root = TestPaths.Temp("lobby");
         readonly List<string> calls = new List<string>();
         readonly CancellationTokenSource cancel = new CancellationTokenSource();
         int callCursor;

@@ -17,7 +17,7 @@ namespace WellaTia.Tests
     /// </summary>
     public sealed class NativePlayFixture : IDisposable
     {
-        internal readonly string Dir = Path.Combine(Path.GetTempPath(), "native-play-" + Guid.NewGuid().ToString("N"));
+        internal readonly string Dir = TestPaths.Temp("native-play");
         internal readonly ServerHost Server;
         internal readonly LauncherHost Launcher;
         internal string Platform => Path.Combine(Dir, "appdata", "ApexFlow", "Game", "platform");

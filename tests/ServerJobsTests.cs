@@ -29,7 +29,7 @@ namespace WellaTia.Tests
         [Fact]
         public void LauncherRegistersRefreshesInstallsAndReadsSocial()
         {
-            var root = Path.Combine(Path.GetTempPath(), "server-jobs-" + Guid.NewGuid().ToString("N"));
+            var root = TestPaths.Temp("server-jobs");
             var release = Path.Combine(root, "data", "releases", "1.0.0");
             var app = new byte[2500000];
             new Random(7).NextBytes(app);

@@ -16,7 +16,7 @@ namespace WellaTia.Tests
     /// </summary>
     public class WebLoginTests : IDisposable
     {
-        private readonly string root = Path.Combine(Path.GetTempPath(), "weblogin-" + Guid.NewGuid().ToString("N"));
+        private readonly string root = TestPaths.Temp("weblogin");
         private readonly ServerHost server;
         private readonly Process proxy;
 

@@ -114,7 +114,7 @@ namespace WellaTia.Tests
 
         private string Folder()
         {
-            var dir = Path.Combine(Path.GetTempPath(), "windows-calls-" + Guid.NewGuid().ToString("N"));
+            var dir = TestPaths.Temp("windows-calls");
             Directory.CreateDirectory(dir);
             folders.Add(dir);
             return dir;

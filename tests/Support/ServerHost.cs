@@ -1,8 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 
@@ -24,10 +22,7 @@ namespace WellaTia.Tests
 
         private ServerHost(string dataDir, string firstInviteCode)
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = LauncherHost.FreePort();
             DataDir = Path.GetFullPath(dataDir);
             Origin = "http://127.0.0.1:" + port;
             var start = new ProcessStartInfo("mono", "\"" + Path.Combine(TestPaths.Out, "StubServer.exe") + "\" " + port + " \"" + DataDir + "\" \"" + firstInviteCode + "\"")
