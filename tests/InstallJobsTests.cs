@@ -93,7 +93,18 @@ namespace WellaTia.Tests
                 Assert.False((bool)Status(overview)["installed"]);
                 Assert.Null(overview["busy"]);
 
-                Assert.True((bool)Status(rig.Call("install"))["installed"]);
+                // Closing the window during the resumed install asks first; the install ends while
+                // the question is open, and Yes then closes the launcher cleanly.
+                var resume = Task.Run(() => rig.Call("install"));
+                Assert.True(SpinWait.SpinUntil(() => rig.ChunkGets(0) >= first + 10, 30000));
+                var main = LauncherWindows.Find(false);
+                LauncherWindows.Close(main.Single());
+                Assert.True(SpinWait.SpinUntil(() => LauncherWindows.Find(false).Length > 1, 30000));
+                Assert.True((bool)Status(resume.Result)["installed"]);
+                LauncherWindows.Answer("y", main);
+                Assert.True(rig.Host.Process.WaitForExit(30000));
+                rig.Host.Process.WaitForExit();
+                Assert.DoesNotContain("Exception", rig.Host.Output);
                 rig.AssertInstalled(files);
                 int resumed = rig.ChunkGets() - first;
                 Assert.InRange(resumed, files.Count - first, files.Count - first + 16);

@@ -56,32 +56,15 @@ namespace WellaTia.Tests
             return Process.Start(start);
         }
 
-        private static string[] Dialogs(bool wait)
-        {
-            var search = Process.Start(new ProcessStartInfo("xdotool", "search " + (wait ? "--sync " : "") + "--name \"^ApexFlow Launcher\"") { UseShellExecute = false, RedirectStandardOutput = true });
-            string found = search.StandardOutput.ReadToEnd();
-            Assert.True(search.WaitForExit(30000), "no dialog appeared");
-            return found.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
-        }
-
-        /// <summary>Waits for a dialog of the launcher, presses a key in it and waits until it closes.</summary>
-        private static void Answer(string key)
-        {
-            string window = Dialogs(true)[0].Trim();
-            Thread.Sleep(500);
-            Process.Start(new ProcessStartInfo("xdotool", "key --window " + window + " " + key) { UseShellExecute = false }).WaitForExit();
-            for (int i = 0; i < 100 && Dialogs(false).Contains(window); i++) Thread.Sleep(100);
-        }
-
         private static string Challenge(char c) { return "apexflow://login/" + new string(c, 64); }
 
         private void Approve(string exe, string challenge, string local)
         {
             using (var login = Start(exe, challenge, local))
             {
-                Answer("y");
+                LauncherWindows.Answer("y");
                 // The code dialog comes after the ticket; Return closes it.
-                Answer("Return");
+                LauncherWindows.Answer("Return");
                 Assert.True(login.WaitForExit(30000));
             }
         }
@@ -100,8 +83,8 @@ namespace WellaTia.Tests
                 Assert.True(legacy.WaitForExit(30000));
                 Assert.Equal(0, legacy.ExitCode);
             }
-            Answer("y");
-            Answer("Return");
+            LauncherWindows.Answer("y");
+            LauncherWindows.Answer("Return");
             for (int i = 0; i < 100 && server.Output.Split('\n').Count(l => l.StartsWith("web-ticket Mika")) == tickets; i++) Thread.Sleep(100);
             Assert.Equal(tickets + 1, server.Output.Split('\n').Count(l => l.StartsWith("web-ticket Mika")));
         }
@@ -116,7 +99,7 @@ namespace WellaTia.Tests
             Assert.DoesNotContain("/api/login/seen", server.Output);
             using (var login = Start("ApexFlowLauncher.exe", Challenge('c'), local))
             {
-                Answer("Return");
+                LauncherWindows.Answer("Return");
                 Assert.True(login.WaitForExit(30000));
             }
             // The site saw the challenge, but without a registration no session was asked for.

@@ -1305,7 +1305,8 @@ namespace WellaTia
                     "ダウンロード中です。中断して終了しますか？\n次回起動時に続きから再開できます。",
                     "ApexFlow Launcher", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) != DialogResult.Yes)
                 e.Cancel = true;
-            else taskCancel.Cancel();
+            // The task may have ended, and RunTask cleared taskCancel, while the question was open.
+            else if (taskCancel != null) taskCancel.Cancel();
         }
 
         /// <summary>
