@@ -53,8 +53,12 @@ namespace WellaTia.Tests
                     {
                         Assert.Equal("not_registered", ((Dictionary<string, object>)launcher.Call("overview"))["sessionError"]);
 
-                        // Register with the first invite: an admin named Alice.
-                        var registered = (Dictionary<string, object>)launcher.Call("register", new Dictionary<string, object> { { "code", " first-invite " }, { "name", "Alice" } });
+                        // Register with the first invite and no name: the account asks for one, and
+                        // setName makes it an admin named Alice.
+                        var unnamed = (Dictionary<string, object>)launcher.Call("register", new Dictionary<string, object> { { "code", " first-invite " }, { "name", "" } });
+                        Assert.Null(unnamed["account"]);
+                        Assert.Equal("needs_name", ((Dictionary<string, object>)launcher.Call("overview"))["sessionError"]);
+                        var registered = (Dictionary<string, object>)launcher.Call("setName", "Alice");
                         Assert.Equal("Alice", Obj(registered, "account")["name"]);
                         Assert.Equal(true, Obj(registered, "account")["admin"]);
                         Assert.Equal("1.0.0", Obj(registered, "status")["latest"]);

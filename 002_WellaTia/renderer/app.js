@@ -261,7 +261,7 @@
   function form(id, f) {
     $(id).addEventListener('submit', function (e) { e.preventDefault(); if (!restarting) f(e.target); });
   }
-  form('reg', function (f) { run('register', { code: f.code.value, name: f.name.value }).then(function (o) { if (o) { apply(o); say('登録しました'); } }); });
+  form('reg', function (f) { run('register', { code: f.code.value, name: f.name.value }).then(function (o) { if (o) { apply(o); say('登録しました'); refresh(); } }); });
   form('setname', function (f) { run('setName', f.name.value).then(function (o) { if (o) { apply(o); say('名前を設定しました'); } }); });
   form('servers', function (f) {
     run('saveServers', { server: f.server.value, downloads: f.downloads.value }).then(function (o) { if (o) { apply(o, true); say('保存しました'); } });
