@@ -3,6 +3,8 @@ using System.CodeDom.Compiler;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
@@ -109,6 +111,72 @@ namespace WellaTia.Tests
                 int resumed = rig.ChunkGets() - first;
                 Assert.InRange(resumed, files.Count - first, files.Count - first + 16);
             }
+        }
+
+        [Fact]
+        public void FilesAnInterruptedUpdateReplacedAreWrittenAgainAfterARepairOrForAnotherVersion()
+        {
+            using (var rig = Rig.Start())
+            {
+                Func<int, Dictionary<string, byte[]>> release = seed =>
+                {
+                    var files = Enumerable.Range(0, 200).ToDictionary(i => "data/f" + i + ".txt", i => Bytes(64, seed * 1000 + i));
+                    files["bin/game.exe"] = Bytes(100, -1);
+                    return files;
+                };
+                rig.Release("1.0.0", release(1));
+                Assert.True((bool)Status(rig.Call("install"))["installed"]);
+                Action cancelPartWay = () =>
+                {
+                    int before = rig.ChunkGets();
+                    var install = Task.Run(() => rig.Call("install"));
+                    Assert.True(SpinWait.SpinUntil(() => rig.ChunkGets(0) >= before + 20, 30000));
+                    Assert.Equal(true, rig.Host.Call("cancel"));
+                    Assert.Equal("cancelled", install.Result["error"]);
+                };
+
+                // A repair during the interrupted update puts 1.0.0 back into the files it had replaced.
+                rig.Release("1.1.0", release(2));
+                cancelPartWay();
+                rig.Call("repair");
+                Assert.Equal("1.1.0", Status(rig.Call("install"))["version"]);
+                rig.AssertInstalled(release(2));
+
+                // 1.3.0 brings back 1.1.0's files after an interrupted 1.2.0 had replaced some.
+                rig.Release("1.2.0", release(3));
+                cancelPartWay();
+                rig.Release("1.3.0", release(2));
+                Assert.Equal("1.3.0", Status(rig.Call("install"))["version"]);
+                rig.AssertInstalled(release(2));
+            }
+        }
+
+        [Fact]
+        public void InstallAndUninstallAreRefusedWhilePlayIsStillStarting()
+        {
+            // Accepts no request, so play waits in its update check.
+            var downloads = new TcpListener(IPAddress.Loopback, 0);
+            downloads.Start();
+            try
+            {
+                using (var rig = Rig.Start())
+                {
+                    var profile = Path.Combine(rig.Root, "profile-held");
+                    Directory.CreateDirectory(profile);
+                    File.WriteAllText(Path.Combine(profile, "launcher.json"), new JavaScriptSerializer().Serialize(new Dictionary<string, object>
+                        { ["server"] = rig.Server.Origin, ["downloads"] = "http://127.0.0.1:" + ((IPEndPoint)downloads.LocalEndpoint).Port, ["installDir"] = rig.InstallDir }));
+                    rig.Host.Dispose();
+                    rig.Host = LauncherHost.Start(profile, rig.LocalAppData);
+                    Task.Run(() => rig.Call("play"));
+                    Assert.True(SpinWait.SpinUntil(downloads.Pending, 30000));
+                    foreach (var call in new[] { Task.Run(() => rig.Call("install")), Task.Run(() => rig.Call("uninstall", new Dictionary<string, object> { ["removeUserData"] = false })) })
+                    {
+                        Assert.True(call.Wait(30000));
+                        Assert.Equal("game_running", call.Result["error"]);
+                    }
+                }
+            }
+            finally { downloads.Stop(); }
         }
 
         [Fact]

@@ -464,6 +464,9 @@ internal static class Installer {
         // A different target version starts a new transaction; otherwise the
         // journal is kept and, more importantly, the files themselves are
         // checked, so work already on disk is not downloaded again.
+        // An interrupted install may have replaced files that its journal does not name, so then
+        // no file is taken as unchanged from the previous release without hashing.
+        bool interrupted = state.PendingVersion != null;
         if (state.PendingVersion != manifest.Version) { state.PendingVersion = manifest.Version; state.Completed.Clear(); }
 
         // Which layout the existing (possibly just-updated) files are in, so a
@@ -492,9 +495,10 @@ internal static class Installer {
             // re-hashing.
             if (state.Completed.Contains(f.Path) && File.Exists(file) && new FileInfo(file).Length == f.Size) continue;
             FileEntry ex;
-            // Unchanged since the previous release (same size, chunk size and chunk list) and of
-            // the right length on disk: marked complete without hashing.
-            if (old.TryGetValue(f.Path, out ex) && ex.Size == f.Size && previous.ChunkSize == manifest.ChunkSize && ex.Chunks.SequenceEqual(f.Chunks) && File.Exists(file) && new FileInfo(file).Length == f.Size) { state.Completed.Add(f.Path); continue; }
+            // Unchanged since the previous release (same size, chunk size and chunk list), of the
+            // right length on disk and with no interrupted install before: marked complete without
+            // hashing.
+            if (!interrupted && old.TryGetValue(f.Path, out ex) && ex.Size == f.Size && previous.ChunkSize == manifest.ChunkSize && ex.Chunks.SequenceEqual(f.Chunks) && File.Exists(file) && new FileInfo(file).Length == f.Size) { state.Completed.Add(f.Path); continue; }
             todo.Add(f);
         }
 
@@ -640,7 +644,10 @@ internal static class Installer {
         // of chunks replaced.
         dir = Path.GetFullPath(dir);
         // A state with only a pending transaction has no manifest and counts as not installed.
-        var manifest = ReadState(dir)?.Manifest ?? throw new LauncherException("not_installed");
+        var state = ReadState(dir); var manifest = state?.Manifest ?? throw new LauncherException("not_installed");
+        // The files go back to this manifest, so an open install's finished files are checked
+        // again when it resumes.
+        if (state.Completed.Count > 0) { state.Completed.Clear(); WriteState(dir, state); }
         // total is the full release size because every byte is verified.
         long total = manifest.TotalBytes, done = 0, downloaded = 0; int repaired = 0; var clock = Stopwatch.StartNew();
         foreach (var f in manifest.Files) {

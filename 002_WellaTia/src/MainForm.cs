@@ -883,18 +883,19 @@ namespace WellaTia
             // Checks run before any state changes, so a refused request leaves taskKind and
             // taskCancel untouched.
             if (taskKind != null) throw new LauncherException("busy");
-            if (game != null) throw new LauncherException("game_running");
+            if (game != null || startingGame) throw new LauncherException("game_running");
             taskKind = kind;
             taskCancel = new CancellationTokenSource();
             var cancel = taskCancel.Token;
-            long last = 0;
+            long last = Environment.TickCount - 200;
             Action<Progress> progress = p =>
             {
                 long now = Environment.TickCount;
                 // With the last event at tick 1000, a report at 1150 is dropped (150 < 200) and
-                // one at 1210 is sent; done always passes. unchecked keeps the difference correct
-                // when TickCount wraps around.
-                if (p.Phase != "done" && unchecked(now - Interlocked.Read(ref last)) < 200) return;
+                // one at 1210 is sent; done and the first report always pass. The difference is
+                // taken as an int, unchecked, so it stays correct when TickCount is negative or
+                // wraps around.
+                if (p.Phase != "done" && unchecked((int)(now - Interlocked.Read(ref last))) < 200) return;
                 Interlocked.Exchange(ref last, now);
                 Emit("progress", new Dictionary<string, object>
                 {
@@ -953,7 +954,7 @@ namespace WellaTia
             // The dialog defaults to No, and the extra warning text appears only when user data is
             // to be removed.
             if (taskKind != null) throw new LauncherException("busy");
-            if (game != null) throw new LauncherException("game_running");
+            if (game != null || startingGame) throw new LauncherException("game_running");
             string detail = "インストール先: " + installDir + (removeUserData
                 ? "\n\nゲーム設定とこのPCのアカウント情報も削除します。接続コードは再利用できないため、Google/Discord連携をしていない場合はアカウントに戻れなくなります。"
                 : "");
