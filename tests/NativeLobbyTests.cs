@@ -22,6 +22,8 @@ namespace WellaTia.Tests
         readonly List<string> calls = new List<string>();
         readonly CancellationTokenSource cancel = new CancellationTokenSource();
         int callCursor;
+        /// <summary>A route the server refuses.</summary>
+        string refused;
         Process process;
         Task run;
         GameFolder game;
@@ -46,6 +48,7 @@ namespace WellaTia.Tests
         Task<Dictionary<string, object>> Api(string route, Dictionary<string, object> body)
         {
             lock (calls) calls.Add(route + " " + (body == null ? "" : Json.Write(body)));
+            if (route == refused) return Task.FromException<Dictionary<string, object>>(new LauncherException("party_full"));
             Dictionary<string, object> reply;
             lock (calls) reply = Answer(route, body);
             // A fresh copy, as parsed from a reply.
@@ -136,6 +139,13 @@ namespace WellaTia.Tests
             GameFolder.Until(() => (game.Read("apexflow_friends.txt") ?? "").Contains("friend 1001 1 0 Ann") ? "" : null, "friends cache");
             game.Event("invite_friend", "1001");
             Call("/api/launcher/party/invite", "\"id\":\"acc-ann\"");
+
+            // An event the server refuses is dropped too, so the next one is still answered.
+            refused = "/api/launcher/party/invite";
+            game.Event("invite_friend", "1001");
+            Call("/api/launcher/party/invite", "\"id\":\"acc-ann\"");
+            game.Event("invite_open", "friend_add");
+            game.Script("Add a friend");
         }
 
         [Fact]

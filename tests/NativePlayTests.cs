@@ -6,6 +6,8 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using Xunit;
 
@@ -107,6 +109,23 @@ namespace WellaTia.Tests
         }
 
         Dictionary<string, object> PrivateState() => Ok(f.Launcher.Call("privateState"));
+
+        [Fact]
+        public void DiagnosticsStillSuppressARepeatOnceMoreThan512MessagesWereSeen()
+        {
+            string queue = TestPaths.Temp("diagnostics");
+            try
+            {
+                var diagnostics = new NativeDiagnostics(f.Server.Origin, "1.0.0", body => Task.FromResult(new Dictionary<string, object>()), queue);
+                for (int i = 0; i <= 512; i++) diagnostics.Record("game.script_error", "error", "message " + i, null, true);
+                // In the next 60-second window the window's count no longer drops the event.
+                Thread.Sleep(60000);
+                diagnostics.Record("game.exception", "fatal", "new");
+                diagnostics.Record("game.exception", "fatal", "new");
+                Assert.Equal(514, Directory.GetFiles(queue, "*.json").Length);
+            }
+            finally { try { Directory.Delete(queue, true); } catch (IOException) { } }
+        }
 
         [Fact]
         public void PlayConnectsTheGameUploadsDiagnosticsAndQuitReleasesTheReservation()

@@ -116,8 +116,8 @@ internal sealed class NativeDiagnostics {
                 // Drops the event if 100 events are already in this window or the same key was
                 // seen within 10 s; force skips both checks. Each drop is counted.
                 if(!force && (windowCount>=100 || recent.TryGetValue(key,out last)&&now-last<10000)){suppressed++; return;}
-                // Past 512 keys, drops the key that Keys lists first.
-                recent[key]=now;windowCount++; if(recent.Count>512) recent.Remove(recent.Keys.First());
+                // Past 512 keys, drops the key seen longest ago.
+                recent[key]=now;windowCount++; if(recent.Count>512) recent.Remove(recent.OrderBy(p=>p.Value).First().Key);
                 string id=Guid.NewGuid().ToString("N");
                 // With anchorServer 1020, anchorTick 5000 and atTick 5300, serverTimeMs is 1320;
                 // it is null if no sync ever happened.
@@ -127,8 +127,8 @@ internal sealed class NativeDiagnostics {
                 var old=new DirectoryInfo(queue).GetFiles("*.json").Where(f=>QueueName.IsMatch(f.Name)).OrderBy(f=>f.LastWriteTimeUtc).ToArray();
                 // Files last written more than 30 days ago are deleted.
                 foreach(var stale in old.Where(f=>f.LastWriteTimeUtc<DateTime.UtcNow.AddDays(-30))) stale.Delete();
-                // Once 1000 or more queued files are listed, new events are counted as dropped.
-                if(old.Length>=1000){suppressed++;return;}
+                // Once 1000 or more queued files remain, new events are counted as dropped.
+                if(old.Count(f=>f.LastWriteTimeUtc>=DateTime.UtcNow.AddDays(-30))>=1000){suppressed++;return;}
                 // Writing a .tmp file and then renaming it means FlushAsync never reads a
                 // half-written entry.
                 string final=Path.Combine(queue,id+".json"); File.WriteAllText(final+".tmp",Json.Write(envelope),new UTF8Encoding(false)); File.Move(final+".tmp",final);

@@ -264,7 +264,7 @@ catch ( afLegendRecordSetupError ) {}
 			System.IO.File.WriteAllText( System.IO.Path.Combine( platform, "apexflow_friends.txt" ), text, Utf8 );
 			nativeFriendIds.Clear();
 			foreach ( var entry in ((social != null ? Json.Arr( social, "friends" ) : null) ?? new object[0]).OfType<System.Collections.Generic.Dictionary<string,object>>().Take(200) )
-				if ( !string.IsNullOrEmpty( Json.Str( entry, "id" ) ) ) nativeFriendIds[FriendNativeUid(entry)] = Json.Str( entry, "id" );
+				if ( !string.IsNullOrEmpty( Json.Str( entry, "id" ) ) && !nativeFriendIds.ContainsKey( FriendNativeUid(entry) ) ) nativeFriendIds[FriendNativeUid(entry)] = Json.Str( entry, "id" );
 			await Send( "apexflow_friends_refresh" ); lastFriendsPushed = text;
 		}
 		async Task InviteNativeFriend( string uid ) {

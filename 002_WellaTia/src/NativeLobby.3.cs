@@ -81,11 +81,12 @@ namespace WellaTia {
                     // lobby runs before any further event.
                     while (events.Count > 0 && !returnPending) {
                         try {
-                            // The event is only dequeued after Handle finishes; any exception
-                            // other than invalid_request leaves it at the head to be retried next
-                            // iteration, while invalid_request drops it.
+                            // The event is only dequeued after Handle finishes; a network error
+                            // or any other non-launcher exception leaves it at the head to be
+                            // retried next iteration, session_expired ends the run, and any other
+                            // refusal (invalid_request or the server's own) drops it.
                             if (ParseEvent(events.Peek(), out string kind, out string value)) await Handle(kind, value);
-                        } catch (LauncherException exception) when (exception.Code == "invalid_request") {}
+                        } catch (LauncherException exception) when (exception.Code != "network_error" && exception.Code != "session_expired") {}
                         events.Dequeue();
                     }
                     // Checked before the deadlines, so a travel that has just ended is not cancelled.

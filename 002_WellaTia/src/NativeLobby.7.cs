@@ -293,8 +293,8 @@ namespace WellaTia {
                 string a = raw.Trim();
                 // Length counts code points, not UTF-16 units: low surrogates are skipped, so a
                 // surrogate pair counts once toward the limit of 32. A name that is empty after
-                // trimming is rejected.
-                if (a.Length == 0 || a.Count(c => !char.IsLowSurrogate(c)) > 32) {
+                // trimming or longer than 40 UTF-8 bytes is rejected.
+                if (a.Length == 0 || a.Count(c => !char.IsLowSurrogate(c)) > 32 || Utf8.GetByteCount(a) > 40) {
                     return RuleNotice(Text("チーム名を確認してください。", "Check the team name."), PickCustomTeamName);
                 }
                 return PrivateAction("private_team_name", new Dictionary<string, object>
