@@ -26,7 +26,7 @@ namespace WellaTia
         /// Creating an instance of this class creates the shell's file dialog object, which Pick
         /// casts to IFileOpenDialog.
         /// </summary>
-        [ComImport, Guid("DC1C5A9C-E88A-4DDE-A5A1-60F82A20AEF9")]
+        [ComImport, Guid("DC1C5A9C-E88A-4DDE-A5A1-60F82A20AEF7")]
         private class FileOpenDialog { }
         /// <summary>
         /// Calls go through the COM vtable by position, so these methods must stay in this order

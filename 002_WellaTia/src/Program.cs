@@ -45,9 +45,9 @@ namespace WellaTia
             // An unset or empty value keeps the shipping single-instance boundary.
             string profile = Environment.GetEnvironmentVariable("LAUNCHER_PROFILE");
             // The Local\ prefix scopes the mutex to the current Windows session. A profile adds an
-            // eight-digit hex hash of its name.
+            // eight-digit hex hash of its name, the same in every process.
             string instanceName = @"Local\ApexExplorerLauncher" +
-                (string.IsNullOrEmpty(profile) ? "" : "." + profile.GetHashCode().ToString("x8"));
+                (string.IsNullOrEmpty(profile) ? "" : "." + BitConverter.ToUInt32(SHA256.Create().ComputeHash(System.Text.Encoding.UTF8.GetBytes(profile)), 0).ToString("x8"));
             bool first;
             using (Mutex single = new Mutex(true, instanceName, out first))
             {
