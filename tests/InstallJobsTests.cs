@@ -83,10 +83,7 @@ namespace WellaTia.Tests
                 rig.Release("1.0.0", files);
                 rig.Call("overview");
 
-                var install = Task.Run(() => rig.Call("install"));
-                Assert.True(SpinWait.SpinUntil(() => rig.ChunkGets(0) >= 20, 30000));
-                Assert.Equal(true, rig.Host.Call("cancel"));
-                Assert.Equal("cancelled", install.Result["error"]);
+                rig.CancelInstallPartWay();
                 int first = rig.ChunkGets();
                 Assert.InRange(first, 20, files.Count - 50);
 
@@ -126,25 +123,17 @@ namespace WellaTia.Tests
                 };
                 rig.Release("1.0.0", release(1));
                 Assert.True((bool)Status(rig.Call("install"))["installed"]);
-                Action cancelPartWay = () =>
-                {
-                    int before = rig.ChunkGets();
-                    var install = Task.Run(() => rig.Call("install"));
-                    Assert.True(SpinWait.SpinUntil(() => rig.ChunkGets(0) >= before + 20, 30000));
-                    Assert.Equal(true, rig.Host.Call("cancel"));
-                    Assert.Equal("cancelled", install.Result["error"]);
-                };
 
                 // A repair during the interrupted update puts 1.0.0 back into the files it had replaced.
                 rig.Release("1.1.0", release(2));
-                cancelPartWay();
+                rig.CancelInstallPartWay();
                 rig.Call("repair");
                 Assert.Equal("1.1.0", Status(rig.Call("install"))["version"]);
                 rig.AssertInstalled(release(2));
 
                 // 1.3.0 brings back 1.1.0's files after an interrupted 1.2.0 had replaced some.
                 rig.Release("1.2.0", release(3));
-                cancelPartWay();
+                rig.CancelInstallPartWay();
                 rig.Release("1.3.0", release(2));
                 Assert.Equal("1.3.0", Status(rig.Call("install"))["version"]);
                 rig.AssertInstalled(release(2));
@@ -320,6 +309,16 @@ namespace WellaTia.Tests
             {
                 Thread.Sleep(settle);
                 return Regex.Matches(Server.Output, "^GET /chunks/\\S+ 200", RegexOptions.Multiline).Count;
+            }
+
+            /// <summary>Starts an install and cancels it once it has fetched 20 more chunks.</summary>
+            public void CancelInstallPartWay()
+            {
+                int before = ChunkGets();
+                var install = Task.Run(() => Call("install"));
+                Assert.True(SpinWait.SpinUntil(() => ChunkGets(0) >= before + 20, 30000));
+                Assert.Equal(true, Host.Call("cancel"));
+                Assert.Equal("cancelled", install.Result["error"]);
             }
 
             /// <summary>

@@ -47,7 +47,7 @@ namespace WellaTia
             // The Local\ prefix scopes the mutex to the current Windows session. A profile adds an
             // eight-digit hex hash of its name, the same in every process.
             string instanceName = @"Local\ApexExplorerLauncher" +
-                (string.IsNullOrEmpty(profile) ? "" : "." + BitConverter.ToUInt32(SHA256.Create().ComputeHash(System.Text.Encoding.UTF8.GetBytes(profile)), 0).ToString("x8"));
+                (string.IsNullOrEmpty(profile) ? "" : "." + Installer.Sha256(System.Text.Encoding.UTF8.GetBytes(profile), System.Text.Encoding.UTF8.GetByteCount(profile)).Substring(0, 8));
             bool first;
             using (Mutex single = new Mutex(true, instanceName, out first))
             {
