@@ -1,6 +1,6 @@
 /*
  * Stand-in for kernel32.dll's GetTickCount64 off Windows (built by gcc into out/libkernel32.so).
- * Mono's global config already maps kernel32.dll, so ApexFlowLauncher.exe.config (002_WellaTia/App.config)
+ * Mono's global config already maps kernel32.dll, so ApexFlowLauncher.exe.config (WellaTia/App.config)
  * maps it here. Milliseconds since the system started, counting time spent suspended, like Windows.
  */
 #include <stdint.h>
