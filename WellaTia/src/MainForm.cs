@@ -171,7 +171,7 @@ namespace WellaTia
         /// </summary>
         public MainForm()
         {
-            Text = "ApexFlow Launcher";
+            Text = Program.Title;
             BackColor = Color.FromArgb(10, 11, 16);
             StartPosition = FormStartPosition.CenterScreen;
             Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath);
@@ -260,7 +260,7 @@ namespace WellaTia
         /// <summary>アカウントサーバーの接続先を検証する。http はloopbackの開発用に限る。</summary>
         private static string ApiOrigin(string value)
         {
-            return Origin_(value, u =>
+            return ValidOrigin(value, u =>
                 u.Scheme == "https" || (u.Scheme == "http" &&
                 (u.Host == "127.0.0.1" || u.Host == "localhost" || u.Host == "[::1]")));
         }
@@ -269,7 +269,7 @@ namespace WellaTia
         private static string DownloadOrigin(string value)
         {
             // Unlike the account server, plain http is allowed for any host here.
-            return Origin_(value, u => u.Scheme == "https" || u.Scheme == "http");
+            return ValidOrigin(value, u => u.Scheme == "https" || u.Scheme == "http");
         }
 
         /// <summary>
@@ -277,7 +277,7 @@ namespace WellaTia
         /// beyond a single slash. It returns scheme, host and port only, so a value ending in a
         /// slash comes back without it, and one ending in /api is rejected.
         /// </summary>
-        private static string Origin_(string value, Func<Uri, bool> allowed)
+        private static string ValidOrigin(string value, Func<Uri, bool> allowed)
         {
             Uri u;
             if (!Uri.TryCreate((value ?? "").Trim(), UriKind.Absolute, out u) ||
@@ -305,7 +305,7 @@ namespace WellaTia
             core.Settings.IsZoomControlEnabled = false;
             core.Settings.IsGeneralAutofillEnabled = false;
             core.Settings.IsPasswordAutosaveEnabled = false;
-            core.AddWebResourceRequestedFilter("https://launcher.local/*", CoreWebView2WebResourceContext.All);
+            core.AddWebResourceRequestedFilter(Origin + "/*", CoreWebView2WebResourceContext.All);
             core.WebResourceRequested += (s, e) =>
             {
                 // The leading slash is removed, and only allow-listed names are looked up as
@@ -396,7 +396,7 @@ namespace WellaTia
         /// <summary>
         /// First argument as text, or empty when there is none.
         /// </summary>
-        private static string Text_(object[] args)
+        private static string TextArg(object[] args)
         {
             return args.Length == 0 ? "" : Convert.ToString(args[0]) ?? "";
         }
@@ -412,7 +412,7 @@ namespace WellaTia
             {
                 case "overview": return Wrap(OverviewWithSession());
                 case "register": return Wrap(Register(Arg(args)));
-                case "setName": return Wrap(SetName(Text_(args)));
+                case "setName": return Wrap(SetName(TextArg(args)));
                 case "install": return Wrap(RunTask("install", Install));
                 case "repair": return Wrap(RunTask("repair", Repair));
                 // Signals whichever task owns taskCancel; with nothing running it still answers
@@ -436,7 +436,7 @@ namespace WellaTia
                 case "saveServers": return Wrap(SaveServers(Arg(args)));
                 case "saveGameLanguage":
                 {
-                    var value = Text_(args);
+                    var value = TextArg(args);
                     if (value != "auto" && value != "japanese" && value != "english")
                         throw new LauncherException("invalid_request");
                     gameLanguage = value;
@@ -445,7 +445,7 @@ namespace WellaTia
                 }
                 case "saveGraphicsPreset":
                 {
-                    var value = Text_(args);
+                    var value = TextArg(args);
                     if (!NativeGame.IsGraphicsPreset(value)) throw new LauncherException("invalid_request");
                     graphicsPreset = value;
                     SaveSettings();
@@ -476,7 +476,7 @@ namespace WellaTia
                 }
                 case "revokeInvite":
                 {
-                    var id = Text_(args);
+                    var id = TextArg(args);
                     // Exactly 12 lowercase hex characters, so the id cannot add path segments to
                     // the route.
                     if (!System.Text.RegularExpressions.Regex.IsMatch(id, "^[0-9a-f]{12}$"))
@@ -486,14 +486,14 @@ namespace WellaTia
                 }
                 case "copy":
                     // 長すぎる文字列は切り詰めてクリップボードへ渡す。
-                    Clipboard.SetText(Text_(args).Length > 10000 ? Text_(args).Substring(0, 10000) : Text_(args));
+                    Clipboard.SetText(TextArg(args).Length > 10000 ? TextArg(args).Substring(0, 10000) : TextArg(args));
                     return Task.FromResult<object>(true);
                 case "social": return Wrap(Authed(t => Call("/api/launcher/social", null, t)));
                 case "friendRequest":
                 {
                     // Trimmed names of 1 to 24 characters are accepted; an empty or
                     // whitespace-only name fails as invalid_name.
-                    var name = (Text_(args) ?? "").Trim();
+                    var name = (TextArg(args) ?? "").Trim();
                     if (name.Length < 1 || name.Length > 24) throw new LauncherException("invalid_name");
                     return Wrap(Authed(t => Call("/api/launcher/friends/request",
                         new Dictionary<string, object> { { "name", name } }, t)));
@@ -557,7 +557,7 @@ namespace WellaTia
         /// </summary>
         private static Dictionary<string, object> AccountRef(object[] args)
         {
-            var id = Text_(args);
+            var id = TextArg(args);
             if (!System.Text.RegularExpressions.Regex.IsMatch(id, "^[0-9a-f]{24}$"))
                 throw new LauncherException("invalid_request");
             return new Dictionary<string, object> { { "id", id } };
@@ -568,7 +568,7 @@ namespace WellaTia
         /// </summary>
         private static Dictionary<string, object> PartyRef(object[] args)
         {
-            var p = Text_(args);
+            var p = TextArg(args);
             if (!System.Text.RegularExpressions.Regex.IsMatch(p, "^[0-9a-f]{16}$"))
                 throw new LauncherException("invalid_request");
             return new Dictionary<string, object> { { "party", p } };
@@ -602,7 +602,7 @@ namespace WellaTia
                 // The body is copied first, so the caller's dictionary is never changed by the
                 // added version and protocol fields.
                 var withMeta = new Dictionary<string, object>(body);
-                withMeta["launcherVersion"] = "0.6.48";
+                withMeta["launcherVersion"] = Program.Version;
                 withMeta["protocol"] = 1;
                 request.Content = new StringContent(Json.Write(withMeta), Encoding.UTF8, "application/json");
             }
@@ -745,8 +745,8 @@ namespace WellaTia
                 { "latestError", latestError },
                 { "launcher", new Dictionary<string, object>
                     {
-                        { "version", "0.6.48" },
-                        { "update", launcherUpdate != null && Installer.CompareVersions("0.6.48", launcherUpdate.Version) < 0 ? launcherUpdate.Version : null },
+                        { "version", Program.Version },
+                        { "update", launcherUpdate != null && Installer.CompareVersions(Program.Version, launcherUpdate.Version) < 0 ? launcherUpdate.Version : null },
                         { "error", launcherUpdateError },
                     } },
                 { "busy", taskKind },
@@ -796,7 +796,7 @@ namespace WellaTia
             {
                 launcherUpdate = await LauncherUpdate.Check(server, taskCancel.Token);
                 // When the server's version is not newer, nothing is downloaded.
-                if (Installer.CompareVersions(launcherUpdate.Version, "0.6.48") <= 0)
+                if (Installer.CompareVersions(launcherUpdate.Version, Program.Version) <= 0)
                 {
                     var overview = Overview();
                     // The finally block resets busy only after this object is built, so the copy
@@ -1017,7 +1017,7 @@ namespace WellaTia
             }
             catch { }
             if (launcherUpdate != null &&
-                Installer.CompareVersions("0.6.48", launcherUpdate.Version) < 0)
+                Installer.CompareVersions(Program.Version, launcherUpdate.Version) < 0)
                 throw new LauncherException("launcher_update_required");
             if (!File.Exists(status.Executable)) throw new LauncherException("repair_needed");
             ProcessStartInfo startInfo;
@@ -1276,11 +1276,11 @@ namespace WellaTia
             if (taskKind != null) throw new LauncherException("busy");
             if (game != null || startingGame) throw new LauncherException("game_running");
             var account = Credentials.AccountServer(ApiOrigin(Json.Str(args, "server")));
-            var direct = Credentials.DownloadServer(DownloadOrigin(Json.Str(args, "downloads")));
+            var download = Credentials.DownloadServer(DownloadOrigin(Json.Str(args, "downloads")));
             // 接続先が変わったらセッションを破棄する。
             if (account != server) session = null;
             server = account;
-            downloads = direct;
+            downloads = download;
             SaveSettings();
             return await OverviewWithSession();
         }
