@@ -90,12 +90,12 @@ namespace WellaTia
         {
             try
             {
-                Dictionary<string, object> credential = Json.Object(Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(FileFor(server)), null, DataProtectionScope.CurrentUser)));
+                Dictionary<string, object> saved = Json.Object(Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(FileFor(server)), null, DataProtectionScope.CurrentUser)));
                 // Rejects a file whose stored server differs from the requested one or that lacks
                 // either field; any read, decrypt or parse failure also ends in null via the
                 // catch.
-                return Json.Str(credential, "server") == server && Json.Str(credential, "accountId") != null && Json.Str(credential, "credential") != null ?
-                    (Json.Str(credential, "accountId"), Json.Str(credential, "credential")) : ((string, string)?)null;
+                return Json.Str(saved, "server") == server && Json.Str(saved, "accountId") != null && Json.Str(saved, "credential") != null ?
+                    (Json.Str(saved, "accountId"), Json.Str(saved, "credential")) : ((string, string)?)null;
             }
             catch { return null; }
         }

@@ -216,8 +216,7 @@ internal static class Installer {
     public static Status GetStatus(string dir, LatestInfo latest) {
         var s = ReadState(dir);
         if (s == null) return new Status { Latest = latest?.Version };
-        string v = s.Manifest?.Version;
-        return new Status { Installed = s.Manifest != null, Version = v, Pending = s.PendingVersion,
+        return new Status { Installed = s.Manifest != null, Version = s.Manifest?.Version, Pending = s.PendingVersion,
             Latest = latest?.Version, UpdateAvailable = latest != null && latest.UpdateRequired,
             Executable = s.Manifest != null ? Target(dir, s.Manifest.Executable) : null,
             LaunchArgs = s.Manifest?.Args ?? new string[0], Packs = s.Packs };
@@ -494,11 +493,11 @@ internal static class Installer {
             // Already finished in this transaction and of the right length: skipped without
             // re-hashing.
             if (state.Completed.Contains(f.Path) && File.Exists(file) && new FileInfo(file).Length == f.Size) continue;
-            FileEntry ex;
+            FileEntry oldEntry;
             // Unchanged since the previous release (same size, chunk size and chunk list), of the
             // right length on disk and with no interrupted install before: marked complete without
             // hashing.
-            if (!interrupted && old.TryGetValue(f.Path, out ex) && ex.Size == f.Size && previous.ChunkSize == manifest.ChunkSize && ex.Chunks.SequenceEqual(f.Chunks) && File.Exists(file) && new FileInfo(file).Length == f.Size) { state.Completed.Add(f.Path); continue; }
+            if (!interrupted && old.TryGetValue(f.Path, out oldEntry) && oldEntry.Size == f.Size && previous.ChunkSize == manifest.ChunkSize && oldEntry.Chunks.SequenceEqual(f.Chunks) && File.Exists(file) && new FileInfo(file).Length == f.Size) { state.Completed.Add(f.Path); continue; }
             todo.Add(f);
         }
 
