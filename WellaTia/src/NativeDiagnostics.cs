@@ -77,11 +77,11 @@ internal sealed class NativeDiagnostics {
     public void Account(string account) { using(var h=SHA256.Create()) owner=BitConverter.ToString(h.ComputeHash(Encoding.UTF8.GetBytes(account))).Replace("-","").ToLowerInvariant(); }
 
     public void Synchronize(Dictionary<string,object> response) {
-        long? server=Json.Long(response,"serverTimeMs"), received=Json.Long(response,"_receivedTick"), rtt=Json.Long(response,"_roundTripMs");
-        if(!server.HasValue||!received.HasValue||!rtt.HasValue||rtt<0||rtt>60000) return;
+        long? serverTime=Json.Long(response,"serverTimeMs"), received=Json.Long(response,"_receivedTick"), rtt=Json.Long(response,"_roundTripMs");
+        if(!serverTime.HasValue||!received.HasValue||!rtt.HasValue||rtt<0||rtt>60000) return;
         // Treats the server time as taken halfway through the round trip: serverTimeMs 1000 and
         // rtt 40 give anchorServer 1020 and uncertainty 21.
-        lock(gate) { anchorTick=received.Value; anchorServer=server.Value+rtt.Value/2; uncertainty=rtt.Value/2+1; }
+        lock(gate) { anchorTick=received.Value; anchorServer=serverTime.Value+rtt.Value/2; uncertainty=rtt.Value/2+1; }
     }
     public void Bind(Dictionary<string,object> reservation, string root) {
         // Only a 32-digit lowercase hex id replaces the current one; anything else keeps the
@@ -138,7 +138,7 @@ internal sealed class NativeDiagnostics {
 
     public void ObserveLine(string line) {
         // A parsed prefix is removed from the line, and its tick is used as the event time.
-        Match m=Prefix.Match(line); long? atTick=null; long g; if(m.Success && long.TryParse(m.Groups[1].Value,out g)){atTick=g;line=line.Substring(m.Length);}
+        Match m=Prefix.Match(line); long? atTick=null; long tick; if(m.Success && long.TryParse(m.Groups[1].Value,out tick)){atTick=tick;line=line.Substring(m.Length);}
         // The first matching test wins, so the order of the tests sets which kind a line gets.
         if(line.Contains("[script-error-text]")) Record("game.script_error","error",line,atTick);
         else if(line.Contains("[exception")) Record("game.exception","fatal",line,atTick);

@@ -124,7 +124,7 @@ namespace WellaTia {
                         Credentials.AccountOrigin + "/api/launcher/session",
                         new {
                             protocol = 1,
-                            launcherVersion = "0.6.48",
+                            launcherVersion = Program.Version,
                             accountId = session.Value.Item1,
                             credential = session.Value.Item2
                         });
