@@ -417,7 +417,7 @@ thread void function() : ( data )
 			System.IO.File.WriteAllText( System.IO.Path.Combine( platform, "apexflow_custom.txt" ), "0", Utf8 );
 			place = destination; gatewayInstance = instance;
 			// The travel deadline is 120 s from now.
-			traveling = true; reconnect = false; travelDeadline = DateTime.UtcNow.AddSeconds( 120 );
+			traveling = true; reconnect = false; travelDeadline = DateTime.UtcNow.AddSeconds( TravelSeconds );
 		}
 		async Task Apply( System.Collections.Generic.Dictionary<string, object> state ) {
 			// States without a destination are ignored entirely and change no field.

@@ -193,7 +193,7 @@ internal sealed partial class NativeLobby
         // The time limit is read and moved forward before the server call, so a call that throws
         // still waits the full 15 seconds before the next try.
         if (DateTime.UtcNow < nextMatchSocial) return;
-        nextMatchSocial = DateTime.UtcNow.AddSeconds(15);
+        nextMatchSocial = DateTime.UtcNow.AddSeconds(MatchSocialSeconds);
         social = await api.Invoke("/api/launcher/social", null);
         var requests = IncomingRequests();
         // Only hintedRequests is trimmed here. Entries in promptedRequests are still checked below

@@ -67,7 +67,7 @@ namespace WellaTia {
         /// </summary>
         public async Task Run(CancellationToken cancel) {
             DateTime nextBeat = DateTime.MinValue;
-            DateTime socialDeadline = DateTime.UtcNow.AddSeconds(5);
+            DateTime socialDeadline = DateTime.UtcNow.AddSeconds(SocialSeconds);
             // The queue outlives each iteration, so events left behind while a return is pending
             // are handled on a later pass.
             Queue<string> events = new Queue<string>();
@@ -121,7 +121,7 @@ namespace WellaTia {
                         if (feed != null && feed == duelTab && !traveling && !reconnect && !returnPending) feed.Receive(response, DateTime.UtcNow);
                     }
                     if (place == "lobby" && !traveling && DateTime.UtcNow >= socialDeadline) {
-                        socialDeadline = DateTime.UtcNow.AddSeconds(5);
+                        socialDeadline = DateTime.UtcNow.AddSeconds(SocialSeconds);
                         await PollSocial();
                     }
                     // Outside the lobby, friend-request hints run on every iteration instead of
@@ -253,14 +253,14 @@ namespace WellaTia {
             if (!layout.CanChangeSquadSize) return CustomTeamOptions();
             // layoutMode is the target format, the opposite of the current one: squad size 3 gives
             // "2", anything else "3".
-            string roomCode = Json.Str(privateRoom, "code"), playlist = Json.Str(privateRoom, "mode"), layoutMode = layout.SquadSize == 3 ? "2" : "3";
+            string roomCode = Json.Str(privateRoom, "code"), mode = Json.Str(privateRoom, "mode"), layoutMode = layout.SquadSize == 3 ? "2" : "3";
             string message = Text("現在の編成　", "Current format  ") + (layout.SquadSize == 3 ? Text("3人 × 20部隊", "20 squads of 3") : Text("2人 × 30部隊", "30 squads of 2")) +
                 Text("\n変更すると部隊が再編成されます。未所属の人は開始時に自動で配属されます。", "\nChanging the format reorganizes squads. Unassigned players join a squad at match start.");
             // Code and mode are snapshotted and compared when the answer arrives, so an answer to
             // a room that has since changed only reopens the room view; host status is checked
             // again at that moment.
             return PrivateDialog(message, layoutMode == "2" ? Text("デュオに変更", "Switch to duos") : Text("トリオに変更", "Switch to trios"),
-                Text("チーム名・ルール", "Names and rules"), change => Json.Str(privateRoom, "code") != roomCode || Json.Str(privateRoom, "mode") != playlist
+                Text("チーム名・ルール", "Names and rules"), change => Json.Str(privateRoom, "code") != roomCode || Json.Str(privateRoom, "mode") != mode
                     ? ShowPrivateRoom() : Json.Bool(privateRoom, "host") == true
                     ? change ? PrivateAction("private_squad_size", layoutMode) : CustomTeamOptions() : ShowPrivateRoom(), ShowPrivateRoom);
         }
@@ -313,7 +313,7 @@ namespace WellaTia {
                 case "cm_leave": await PrivateAction("private_leave", null); break;
                 // Forces an immediate heartbeat and applies it outside the loop's 1.5-second
                 // schedule.
-                case "cm_refresh": { var response = await api.Invoke("/api/launcher/play/heartbeat", new Dictionary<string, object> { { "session", session } }); await Apply(response); break; }
+                case "cm_refresh": await Apply(await api.Invoke("/api/launcher/play/heartbeat", new Dictionary<string, object> { { "session", session } })); break;
                 case "cm_ready": await PrivateAction("private_ready", value == "1"); break;
                 case "cm_start": await PrivateAction(value == "1" ? "private_start" : "private_cancel", null); break;
                 case "cm_kick": await PrivateAction("private_kick", value); break;
@@ -344,16 +344,16 @@ namespace WellaTia {
                 case "cm_team_name":
                     // Value is "index_hex", where hex is two digits per byte as produced by the
                     // text dialog script; "2_414243" names ApiTeam(2) "ABC".
-                    string[] name = value.Split(new[] { '_' }, 2);
-                    if (name.Length != 2 || !int.TryParse(name[0], out int index) || Json.Bool(privateRoom, "host") != true) return;
-                    int apiName = layout.ApiTeam(index);
+                    string[] nameParts = value.Split(new[] { '_' }, 2);
+                    if (nameParts.Length != 2 || !int.TryParse(nameParts[0], out int index) || Json.Bool(privateRoom, "host") != true) return;
+                    int namedTeam = layout.ApiTeam(index);
                     // Accepts only server teams 1 to Teams and an even number of hex digits.
-                    if (apiName < 1 || apiName > layout.Teams || name[1].Length % 2 != 0) return;
+                    if (namedTeam < 1 || namedTeam > layout.Teams || nameParts[1].Length % 2 != 0) return;
                     try {
-                        byte[] bytes = Enumerable.Range(0, name[1].Length / 2)
-                            .Select(i => Convert.ToByte(name[1].Substring(i * 2, 2), 16)).ToArray();
+                        byte[] bytes = Enumerable.Range(0, nameParts[1].Length / 2)
+                            .Select(i => Convert.ToByte(nameParts[1].Substring(i * 2, 2), 16)).ToArray();
                         await PrivateAction("private_team_name", new Dictionary<string, object> {
-                            { "team", apiName }, { "name", new UTF8Encoding(false, true).GetString(bytes) }
+                            { "team", namedTeam }, { "name", new UTF8Encoding(false, true).GetString(bytes) }
                         });
                     } catch (FormatException) {
                     } catch (DecoderFallbackException) {

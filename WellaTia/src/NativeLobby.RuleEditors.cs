@@ -255,14 +255,14 @@ namespace WellaTia {
             if(matches.Length==0) return RuleNotice(Text("一致する項目がありません。","No matching entries."),
                 ()=>SearchCatalog(items));
             // Ceiling division: 7 matches give 3 pages, and the last page shows one entry.
-            int pages=(matches.Length+3-1)/3;
-            string[] visible=matches.Skip(page*3).Take(3).ToArray();
+            int pages=(matches.Length+CatalogPageSize-1)/CatalogPageSize;
+            string[] visible=matches.Skip(page*CatalogPageSize).Take(CatalogPageSize).ToArray();
             // Items without a stored weight are displayed as 100%.
             Dictionary<string,object> weights=Json.Obj(RoomRules,"itemWeights");
             object[] banned=Json.Arr(RoomRules,"bannedLegends") ?? new object[0];
             string[] lines=visible.Select((id,i)=>(i+1)+"  "+CatalogLabel(items,id)+
                 (items ? "  "+(Json.Long(weights,id) ?? 100L)+"％" :
-                    banned.Contains((object)id) ? Text("  禁止","  Banned") : "")).ToArray();
+                    banned.Contains(id) ? Text("  禁止","  Banned") : "")).ToArray();
             return PrivateText((page+1)+" / "+pages+"  "+Text("番号で選択。N 次、P 前、S 検索。",
                 "Enter a number. N next, P previous, S search.")+"\n"+string.Join("\n",lines),answer=>{
                 // FormKC folds full-width letters and digits to ASCII, so full-width N or 2 are
@@ -292,7 +292,7 @@ namespace WellaTia {
             string label=CatalogLabel(items,id);
             // The dialog's boolean answer is saved directly as the legend's banned value.
             if(!items)
-                return PrivateDialog(label+"\n"+(((Json.Arr(RoomRules,"bannedLegends") ?? new object[0]).Contains((object)id))?
+                return PrivateDialog(label+"\n"+(((Json.Arr(RoomRules,"bannedLegends") ?? new object[0]).Contains(id))?
                     Text("現在は使用禁止","Currently banned") : Text("現在は使用可能","Currently allowed")),
                     Text("使用禁止","Ban"),Text("使用を許可","Allow"),ban=>SavePrivateRule(
                     new Dictionary<string,object>{{"kind","legend"},{"ref",id},{"value",ban}},back),back);
@@ -367,25 +367,25 @@ namespace WellaTia {
         /// Builds a three-element list for barrel, mag and grip in that order, each written as "$"
         /// plus Sq of the part; null data still yields three entries.
         /// </summary>
-        internal static string gs(Dictionary<string, object> data) {
-            string gs = "[";
+        internal static string PartIcons(Dictionary<string, object> data) {
+            string list = "[";
             string[] parts = { "barrel", "mag", "grip" };
             for (int i = 0; i < parts.Length; i++) {
-                if(i>0) gs+=",";
+                if(i>0) list+=",";
                 string part = parts[i];
-                gs += "$" + Sq(data == null ? null : Json.Str(data, part));
+                list += "$" + Sq(data == null ? null : Json.Str(data, part));
             }
-            return gs + "]";
+            return list + "]";
         }
         /// <summary>
         /// Binds to the first gateway instance and match context it accepts; any later change
         /// retires the feed permanently.
         /// </summary>
         internal sealed class DuelTabFeed {
-            private string gateway, context, latest, sent;
+            private string instanceId, context, latest, sent;
             private DateTime receivedAt, sentAt;
             private bool installed, retired;
-            internal DuelTabFeed(string instance){ gateway=instance; }
+            internal DuelTabFeed(string instance){ instanceId=instance; }
             /// <summary>
             /// Walks by code point and examines at most 32, counting dropped ones. It keeps
             /// surrogate pairs whole and drops control, format, separator and lone-surrogate
@@ -454,9 +454,9 @@ namespace WellaTia {
                     !queueRunning && Json.Bool(match,"running")==true && mode!=null &&
                     mode.StartsWith("duel_",StringComparison.Ordinal)
                     ? mode+"/"+Json.Str(match,"code") : null;
-                if(marker==null || gateway!=null && gateway!=instance || context!=null && context!=marker)
+                if(marker==null || instanceId!=null && instanceId!=instance || context!=null && context!=marker)
                 { retired=true; return; }
-                gateway=instance; context=marker;
+                instanceId=instance; context=marker;
                 // Invalid scores leave latest null, but the gateway and context binding still take
                 // effect.
                 latest=Values(Json.Arr(state,"duelScores")); receivedAt=now;
@@ -471,13 +471,13 @@ namespace WellaTia {
                         latest==sent && now-sentAt<TimeSpan.FromSeconds(3) ||
                         string.IsNullOrWhiteSpace(install)) return null;
                 // The install text is appended only until the first Delivered call.
-                string py="try {\n"+
+                string script="try {\n"+
                     "if ( IsFullyConnected() && !IsLobby() && GetCurrentPlaylistVarInt( "+
                         "\"apexflow_private_duel\", 0 ) == 1 )\n{\n"+latest+
                     (installed?"":install+"\n")+"}\n"+
                     "} catch ( afTabUpdateError ) { ClientCommand( \"apexflow_log duel-tab-update-error\" ) }\n";
                 // Scripts over 65535 UTF-8 bytes are not returned.
-                return Encoding.UTF8.GetByteCount(py)<=65535 ? py : null;
+                return Encoding.UTF8.GetByteCount(script)<=65535 ? script : null;
             }
             /// <summary>
             /// Call after sending Next's result; clearing latest means a fresh Receive is needed

@@ -34,7 +34,7 @@ if (!CanEditFiringRange) { await ShowFiringRangeRules(); return; }
 // Step counts are boxed as long so they serialize like the stored numbers. A missing stored mouse
 // flag becomes false and missing mouse steps become 0. A controller value missing from both the
 // argument and the store is sent as null, the same as a reset.
-var mouse = firingRangeRules; var value = new Dictionary<string, object>{{"kind","aim"},{"mouse",mouseEnabled ?? Json.Bool(mouse,"mouseAim") ?? false},{"mouseSteps",mouseSteps.HasValue ? (object)(long)mouseSteps.Value : Json.Long(mouse,"mouseSteps") ?? 0},{"value",resetController ? null : (controllerSteps.HasValue ? (object)(long)controllerSteps.Value : Json.Long(mouse,"controllerSteps"))}};
+var rules = firingRangeRules; var value = new Dictionary<string, object>{{"kind","aim"},{"mouse",mouseEnabled ?? Json.Bool(rules,"mouseAim") ?? false},{"mouseSteps",mouseSteps.HasValue ? (object)(long)mouseSteps.Value : Json.Long(rules,"mouseSteps") ?? 0},{"value",resetController ? null : (controllerSteps.HasValue ? (object)(long)controllerSteps.Value : Json.Long(rules,"controllerSteps"))}};
 // The outer kind names the event type for the server, while the inner kind marks the rule as an
 // aim rule.
 var body = new Dictionary<string, object>{{"session",session},{"kind","firing_range_rule"},{"value",value}};
@@ -109,14 +109,14 @@ await SendScriptRun("apexflow_client_run"); lastUiRun = DateTime.UtcNow;
 internal static string MatchKeyScript(bool personalWeapons) {
 // Keys for the custom match modes. F2 legend, F3 custom loadout menu. On Quarry only,
 // a legend can also be selected while dead or in the reselect window after respawn.
-string w = personalWeapons ? "true" : "false";
+string personal = personalWeapons ? "true" : "false";
 // F2 with no picker open lists the shipping, playlist-available, unlocked legends and starts at
 // the current one. Left and Right wrap around: cursor 0 of 5 with step -1 gives (0-1+5)%5 = 4. A
 // second F2 requests the pick, then polls the replicated slot up to 20 times at 0.1 s. On Quarry
 // after loadout selection, a living player may choose only inside the reselect grace window, and
 // the hint time shrinks to what remains of it. Off the listed maps, F2 opens the standard menu. F3
 // cancels any picker or pending check by bumping ticket, then opens the loadout menu.
-return "// S30 client helper for private TDM / 1v1.\ntry\n{\n\tvar afKeyRoot = getroottable()\n\tafKeyRoot.apexflowMatchKeyPersonal <- " + w + "\n"
+return "// S30 client helper for private TDM / 1v1.\ntry\n{\n\tvar afKeyRoot = getroottable()\n\tafKeyRoot.apexflowMatchKeyPersonal <- " + personal + "\n"
 + "\tstring keyHint = GetLanguage() == \"japanese\" ? \"F2 : レジェンド変更\u3000F3 : 武器変更\" : \"F2 : Change legend   F3 : Change weapons\"\n"
 + "\tif ( !( \"apexflowMatchKeys\" in afKeyRoot ) )\n\t{\n"
 + "\t\tarray<string> arenas = [ \"mp_rr_af_tidal_lock\", \"mp_rr_af_kiln_yard\", \"mp_rr_af_frost_relay\", \"mp_rr_af_verdant_hall\", \"mp_rr_af_cinder_quarry\" ]\n"
@@ -283,7 +283,7 @@ await SendScriptRun("apexflow_client_run"); lastUiRun = DateTime.UtcNow;
 /// steps and no controller value, which RangeAimScript turns into -1 and 0.000.
 /// </summary>
 private async Task RunFiringRangeMouseAim() {
-var mouse=firingRangeRules; bool mouseOn=mouse!=null && Json.Bool(mouse,"mouseAim")==true; long mouseSteps=mouse==null?0:Json.Long(mouse,"mouseSteps")??0; long? controller=mouse==null?null:Json.Long(mouse,"controllerSteps");
+var rules=firingRangeRules; bool mouseOn=rules!=null && Json.Bool(rules,"mouseAim")==true; long mouseSteps=rules==null?0:Json.Long(rules,"mouseSteps")??0; long? controller=rules==null?null:Json.Long(rules,"controllerSteps");
 // The script is built before the waits, so a rule change made during the wait is not reflected in
 // this run.
 string script=RangeAimScript(mouseOn,mouseSteps,controller);
@@ -385,7 +385,7 @@ return LauncherPrivateState();
 /// <summary>
 /// The catalog request is posted with a null body.
 /// </summary>
-public Task<Dictionary<string,object>> PrivateCatalog() { return api.Invoke("/api/launcher/private/catalog",(Dictionary<string,object>)null); }
+public Task<Dictionary<string,object>> PrivateCatalog() { return api.Invoke("/api/launcher/private/catalog",null); }
 private string FriendTitle { get { return Text("フレンド","FRIENDS"); } }
 /// <summary>
 /// Shows a one-button OK dialog under the friends title; the callback ignores the answer.

@@ -100,7 +100,7 @@ namespace WellaTia {
                     // refs, parts, allowed, defaults, names and images grow together, so one
                     // weapon index addresses all six lists.
                     refs.Add(weaponRef);
-                    parts.Add(gs(Json.Obj(weapon, "blueIcons")));
+                    parts.Add(PartIcons(Json.Obj(weapon, "blueIcons")));
                     // Only catalogue optics count: IndexOf gives -1 for unknown refs and 0 for the
                     // empty ref, and both are filtered out.
                     int[] sights = (Json.Arr(weapon, "optics") ?? new object[0]).OfType<string>().Select(x => optics.IndexOf(x)).Where(x => x > 0).Distinct().ToArray();
@@ -124,7 +124,7 @@ namespace WellaTia {
             // The extra last entry is the mode-default choice, with an empty ref, no parts and no
             // sights. SelectedWeapon falls back to it.
             refs.Add("");
-            parts.Add(gs(null));
+            parts.Add(PartIcons(null));
             allowed.Add(new int[0]);
             defaults.Add(0);
             names.Add(Sq(Text("モード標準", "Mode default")));
@@ -136,7 +136,7 @@ namespace WellaTia {
             }
             int id = ++nextDialog;
             tdmListDialog = id;
-            string context = privateRoom == null ? null : Json.Str(privateRoom, "code");
+            string code = privateRoom == null ? null : Json.Str(privateRoom, "code");
             string mode = privateRoom == null ? null : Json.Str(privateRoom, "mode");
             bool duel;
             // Duel is forced whenever a queue loadout exists; otherwise it follows a room mode
@@ -172,7 +172,7 @@ namespace WellaTia {
                 // Picks are ignored when the dialog was replaced, permission was lost, or the room
                 // code or mode differ from those captured when the picker opened.
                 if (id != tdmListDialog || !CanChooseTdmWeapons
-                    || context != (privateRoom == null ? null : Json.Str(privateRoom, "code"))
+                    || code != (privateRoom == null ? null : Json.Str(privateRoom, "code"))
                     || mode != (privateRoom == null ? null : Json.Str(privateRoom, "mode"))) {
                     return;
                 }
@@ -223,7 +223,7 @@ namespace WellaTia {
                         ["value"] = value
                     });
                     await Apply(result);
-                } catch (LauncherException r) when (r.Code.StartsWith("private_", StringComparison.Ordinal)) {
+                } catch (LauncherException error) when (error.Code.StartsWith("private_", StringComparison.Ordinal)) {
                     await InstallCards(false);
                 }
             }
@@ -290,17 +290,17 @@ namespace WellaTia {
                 if (!StillEditing()) {
                     return ShowPrivateRoom();
                 }
-                string a = raw.Trim();
+                string name = raw.Trim();
                 // Length counts code points, not UTF-16 units: low surrogates are skipped, so a
                 // surrogate pair counts once toward the limit of 32. A name that is empty after
                 // trimming or longer than 40 UTF-8 bytes is rejected.
-                if (a.Length == 0 || a.Count(c => !char.IsLowSurrogate(c)) > 32 || Utf8.GetByteCount(a) > 40) {
+                if (name.Length == 0 || name.Count(c => !char.IsLowSurrogate(c)) > 32 || Utf8.GetByteCount(name) > 40) {
                     return RuleNotice(Text("チーム名を確認してください。", "Check the team name."), PickCustomTeamName);
                 }
                 return PrivateAction("private_team_name", new Dictionary<string, object>
                 {
                     ["team"] = team,
-                    ["name"] = a
+                    ["name"] = name
                 });
             }, PickCustomTeamName, null);
         }
