@@ -126,9 +126,10 @@ internal sealed class NativeDiagnostics {
                 Directory.CreateDirectory(queue);
                 var old=new DirectoryInfo(queue).GetFiles("*.json").Where(f=>QueueName.IsMatch(f.Name)).OrderBy(f=>f.LastWriteTimeUtc).ToArray();
                 // Files last written more than 30 days ago are deleted.
-                foreach(var stale in old.Where(f=>f.LastWriteTimeUtc<DateTime.UtcNow.AddDays(-30))) stale.Delete();
+                DateTime cutoff=DateTime.UtcNow.AddDays(-30);
+                foreach(var stale in old.Where(f=>f.LastWriteTimeUtc<cutoff)) stale.Delete();
                 // Once 1000 or more queued files remain, new events are counted as dropped.
-                if(old.Count(f=>f.LastWriteTimeUtc>=DateTime.UtcNow.AddDays(-30))>=1000){suppressed++;return;}
+                if(old.Count(f=>f.LastWriteTimeUtc>=cutoff)>=1000){suppressed++;return;}
                 // Writing a .tmp file and then renaming it means FlushAsync never reads a
                 // half-written entry.
                 string final=Path.Combine(queue,id+".json"); File.WriteAllText(final+".tmp",Json.Write(envelope),new UTF8Encoding(false)); File.Move(final+".tmp",final);
